@@ -1,0 +1,702 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Microsoft.FSharp.Core;
+
+public static partial class Views
+{
+    /// <summary>
+    /// Adapts a click event to an Elmish message. The event args are ignored and dispatch's Unit
+    /// result is returned unchanged.
+    /// </summary>
+    internal sealed class ActivateClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        /// <summary>
+        /// Held for the lifetime of the control's event hook. Every handler in this file sends
+        /// through the dispatch it was built with.
+        /// </summary>
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal ActivateClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.Activate);
+        }
+    }
+
+    internal sealed class BuyPassClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal BuyPassClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.OpenShop);
+        }
+    }
+
+    internal sealed class SetUsernameHandler : FSharpFunc<string, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SetUsernameHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(string x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetUsername(x));
+        }
+    }
+
+    internal sealed class ActivateClickHandler2 : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal ActivateClickHandler2(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Despite its name, this handler dispatches ToggleLive, not Activate.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.ToggleLive);
+        }
+    }
+
+    internal sealed class ClearHistoryClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal ClearHistoryClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.ClearLines);
+        }
+    }
+
+    internal sealed class CoinsSelector : FSharpFunc<Model.TierRow, int>
+    {
+        internal CoinsSelector()
+        {
+        }
+
+        public override int Invoke(Model.TierRow tier)
+        {
+            return tier.coins;
+        }
+
+        /// <summary>
+        /// Stateless, so one shared instance is reused instead of allocating a new closure on each
+        /// render.
+        /// </summary>
+        internal static readonly CoinsSelector Instance = new CoinsSelector();
+    }
+
+    /// <summary>
+    /// Decides whether a gift falls inside one coin tier. The tier and the next tier's threshold
+    /// are captured when the predicate is built.
+    /// </summary>
+    internal sealed class GiftInTierPredicate : FSharpFunc<Live.GiftInfo, bool>
+    {
+        public Model.TierRow tier;
+        public FSharpOption<int> next;
+
+        internal GiftInTierPredicate(Model.TierRow tier, FSharpOption<int> next)
+        {
+            this.tier = tier;
+            this.next = next;
+        }
+
+        /// <summary>
+        /// Half-open range: a gift belongs to this tier when tier.coins &lt;= Diamonds &lt; next.
+        /// With tier.coins = 100 and next = 500, gifts of 100 and 499 match but 500 falls to the
+        /// next tier. Tiers next to each other therefore never both claim a gift.
+        /// </summary>
+        public override bool Invoke(Live.GiftInfo gift)
+        {
+            if (gift.Diamonds >= tier.coins)
+            {
+                // F# represents None as null, so a null next marks the highest tier, which has no
+                // upper bound and takes every gift at or above tier.coins.
+                if (next == null)
+                {
+                    return true;
+                }
+                // The upper bound is exclusive. A gift priced exactly at the next threshold is
+                // left for that tier, so it is not counted twice.
+                return gift.Diamonds < next.Value;
+            }
+            return false;
+        }
+    }
+
+    internal sealed class GiftDiamondsNameSelector : FSharpFunc<Live.GiftInfo, System.Tuple<int, string>>
+    {
+        internal GiftDiamondsNameSelector()
+        {
+        }
+
+        /// <summary>
+        /// When this tuple is used as a key, it compares by Diamonds first and only uses Name to
+        /// break ties.
+        /// </summary>
+        public override System.Tuple<int, string> Invoke(Live.GiftInfo gift)
+        {
+            return new System.Tuple<int, string>(gift.Diamonds, gift.Name);
+        }
+
+        /// <summary>
+        /// Shared instance, because the selector holds no state.
+        /// </summary>
+        internal static readonly GiftDiamondsNameSelector Instance = new GiftDiamondsNameSelector();
+    }
+
+    internal sealed class GiftNameSelector : FSharpFunc<Live.GiftInfo, string>
+    {
+        internal GiftNameSelector()
+        {
+        }
+
+        public override string Invoke(Live.GiftInfo gift)
+        {
+            return gift.Name;
+        }
+
+        /// <summary>
+        /// Shared instance, because the selector holds no state.
+        /// </summary>
+        internal static readonly GiftNameSelector Instance = new GiftNameSelector();
+    }
+
+    internal sealed class SetTierFromHandler : FSharpFunc<int, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public Model.TierRow tier;
+
+        internal SetTierFromHandler(FSharpFunc<Model.Msg, Unit> dispatch, Model.TierRow tier)
+        {
+            this.dispatch = dispatch;
+            this.tier = tier;
+        }
+
+        /// <summary>
+        /// The tier is addressed by the min it had when this handler was built. A handler created
+        /// before that min changed still sends the old key.
+        /// </summary>
+        public override Unit Invoke(int n)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetTierFrom(tier.min, n));
+        }
+    }
+
+    internal sealed class MonsterPickHandler : FSharpFunc<Protocol.Monster, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public Model.TierRow tier;
+
+        internal MonsterPickHandler(FSharpFunc<Model.Msg, Unit> dispatch, Model.TierRow tier)
+        {
+            this.dispatch = dispatch;
+            this.tier = tier;
+        }
+
+        /// <summary>
+        /// Like the other per-row handlers, it sends the captured tier.min as the key, not a row
+        /// index.
+        /// </summary>
+        public override Unit Invoke(Protocol.Monster m)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetTierMonster(tier.min, m));
+        }
+    }
+
+    internal sealed class RemoveClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public Model.TierRow tier;
+
+        internal RemoveClickHandler(FSharpFunc<Model.Msg, Unit> dispatch, Model.TierRow tier)
+        {
+            this.dispatch = dispatch;
+            this.tier = tier;
+        }
+
+        /// <summary>
+        /// Removal is keyed by tier.min, so the handler does not depend on the row's position in
+        /// the list.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.NewRemoveTier(tier.min));
+        }
+    }
+
+    internal sealed class JoinBlueMessageMapper : FSharpFunc<string, Model.Msg>
+    {
+        internal JoinBlueMessageMapper()
+        {
+        }
+
+        public override Model.Msg Invoke(string item)
+        {
+            return Model.Msg.NewSetJoinBlue(item);
+        }
+
+        /// <summary>
+        /// Shared instance, because the mapper holds no state.
+        /// </summary>
+        internal static readonly JoinBlueMessageMapper Instance = new JoinBlueMessageMapper();
+    }
+
+    internal sealed class JoinRedMessageMapper : FSharpFunc<string, Model.Msg>
+    {
+        internal JoinRedMessageMapper()
+        {
+        }
+
+        public override Model.Msg Invoke(string item)
+        {
+            return Model.Msg.NewSetJoinRed(item);
+        }
+
+        /// <summary>
+        /// Shared instance, because the mapper holds no state.
+        /// </summary>
+        internal static readonly JoinRedMessageMapper Instance = new JoinRedMessageMapper();
+    }
+
+    internal sealed class TeamNameChangedHandler : FSharpFunc<string, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public Protocol.Team team;
+
+        internal TeamNameChangedHandler(FSharpFunc<Model.Msg, Unit> dispatch, Protocol.Team team)
+        {
+            this.dispatch = dispatch;
+            this.team = team;
+        }
+
+        /// <summary>
+        /// The team is fixed when the handler is built, so each team's name box needs its own
+        /// instance.
+        /// </summary>
+        public override Unit Invoke(string text)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetTeamName(team, text));
+        }
+    }
+
+    /// <summary>
+    /// Passes each text change through toMessage and dispatches the result. With
+    /// JoinBlueMessageMapper or JoinRedMessageMapper, one class serves both join fields.
+    /// </summary>
+    internal sealed class DispatchMappedHandler : FSharpFunc<string, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public FSharpFunc<string, Model.Msg> toMessage;
+
+        internal DispatchMappedHandler(FSharpFunc<Model.Msg, Unit> dispatch, FSharpFunc<string, Model.Msg> toMessage)
+        {
+            this.dispatch = dispatch;
+            this.toMessage = toMessage;
+        }
+
+        /// <summary>
+        /// The mapping runs on every call, so toMessage must be non-null and cheap.
+        /// </summary>
+        public override Unit Invoke(string x)
+        {
+            return dispatch.Invoke(toMessage.Invoke(x));
+        }
+    }
+
+    internal sealed class PickTeamImageHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public Protocol.Team team;
+
+        internal PickTeamImageHandler(FSharpFunc<Model.Msg, Unit> dispatch, Protocol.Team team)
+        {
+            this.dispatch = dispatch;
+            this.team = team;
+        }
+
+        /// <summary>
+        /// The team is fixed at construction, so each team's image button needs its own handler.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.NewPickTeamImage(team));
+        }
+    }
+
+    internal sealed class RemoveTeamImageHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+        public Protocol.Team team;
+
+        internal RemoveTeamImageHandler(FSharpFunc<Model.Msg, Unit> dispatch, Protocol.Team team)
+        {
+            this.dispatch = dispatch;
+            this.team = team;
+        }
+
+        /// <summary>
+        /// The team is fixed at construction, so each team's remove button needs its own handler.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.NewRemoveTeamImage(team));
+        }
+    }
+
+    internal sealed class ButtonClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal ButtonClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Dispatches FetchGifts, whatever button it is attached to.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.FetchGifts);
+        }
+    }
+
+    internal sealed class SaveClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SaveClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.SaveConfig);
+        }
+    }
+
+    internal sealed class DiscardDraftHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal DiscardDraftHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.DiscardDraft);
+        }
+    }
+
+    internal sealed class LikesOnChangedHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal LikesOnChangedHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Only a CheckBox source dispatches. Any other source does nothing and returns null, which
+        /// is the F# unit value.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            if (args.Source is CheckBox checkBox)
+            {
+                // IsChecked is a nullable bool, so both null (indeterminate) and false count as
+                // off.
+                return dispatch.Invoke(Model.Msg.NewSetLikesOn(checkBox.IsChecked == true));
+            }
+            return null;
+        }
+    }
+
+    internal sealed class LikesCountHandler : FSharpFunc<int, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal LikesCountHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// The value is passed on unchecked. Range limits on the likes count are left to the update
+        /// step.
+        /// </summary>
+        public override Unit Invoke(int x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetLikesEvery(x));
+        }
+    }
+
+    internal sealed class LikesMonsterChangedHandler : FSharpFunc<Protocol.Monster, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal LikesMonsterChangedHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(Protocol.Monster x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetLikesMonster(x));
+        }
+    }
+
+    /// <summary>
+    /// Tests whether a coin tier uses the same monster as the one picked for like reactions.
+    /// </summary>
+    internal sealed class CoinTierMatcher : FSharpFunc<ArenaConfig.CoinTier, bool>
+    {
+        public Model.Draft draft;
+
+        internal CoinTierMatcher(Model.Draft draft)
+        {
+            this.draft = draft;
+        }
+
+        /// <summary>
+        /// Uses F# structural equality, so a tier matches when its monster equals the draft's likes
+        /// monster by value, not by reference.
+        /// </summary>
+        public override bool Invoke(ArenaConfig.CoinTier tier)
+        {
+            return tier.Monster.Equals(draft.likesMonster, LanguagePrimitives.GenericEqualityComparer);
+        }
+    }
+
+    internal sealed class AddTierClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal AddTierClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.AddTier);
+        }
+    }
+
+    internal sealed class GiftSearchChangedHandler : FSharpFunc<string, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal GiftSearchChangedHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(string x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetGiftSearch(x));
+        }
+    }
+
+    internal sealed class TowerHpChangedHandler : FSharpFunc<int, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal TowerHpChangedHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// The tower HP is forwarded as is. The update step, not this handler, handles zero or
+        /// negative values.
+        /// </summary>
+        public override Unit Invoke(int x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetTowerHp(x));
+        }
+    }
+
+    internal sealed class SimUserChangedHandler : FSharpFunc<string, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SimUserChangedHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(string x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetSimUser(x));
+        }
+    }
+
+    internal sealed class SimJoinBlueHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SimJoinBlueHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Sends a simulated join for Blue, which needs no live stream.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.NewSimJoin(Protocol.Team.Blue));
+        }
+    }
+
+    internal sealed class SimJoinRedHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SimJoinRedHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Sends a simulated join for Red, which needs no live stream.
+        /// </summary>
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.NewSimJoin(Protocol.Team.Red));
+        }
+    }
+
+    internal sealed class CoinsChangeHandler : FSharpFunc<int, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal CoinsChangeHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Sets the simulated gift's coin value. Nothing is clamped here.
+        /// </summary>
+        public override Unit Invoke(int x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetSimCoins(x));
+        }
+    }
+
+    internal sealed class RepeatsChangeHandler : FSharpFunc<int, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal RepeatsChangeHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        /// <summary>
+        /// Sets how many times the simulated gift repeats. Nothing is clamped here.
+        /// </summary>
+        public override Unit Invoke(int x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetSimRepeats(x));
+        }
+    }
+
+    internal sealed class SendGiftHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SendGiftHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.SimSendGift);
+        }
+    }
+
+    internal sealed class LikesChangeHandler : FSharpFunc<int, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal LikesChangeHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(int x)
+        {
+            return dispatch.Invoke(Model.Msg.NewSetSimLikes(x));
+        }
+    }
+
+    internal sealed class SendLikesHandler : FSharpFunc<RoutedEventArgs, Unit>
+    {
+        public FSharpFunc<Model.Msg, Unit> dispatch;
+
+        internal SendLikesHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        {
+            this.dispatch = dispatch;
+        }
+
+        public override Unit Invoke(RoutedEventArgs args)
+        {
+            return dispatch.Invoke(Model.Msg.SimSendLikes);
+        }
+    }
+
+    // Bot card accent per Kind.
+    public static class Colors
+    {
+        /// <summary>
+        /// Maps each Kind case to a fixed hex colour. Any case not listed, including ones added
+        /// later, gets the neutral grey at the default.
+        /// </summary>
+        public static string ofKind(Engine.Kind kind)
+        {
+            switch (kind.Tag)
+            {
+                case Engine.Kind.Tags.CoinFlip: return "#F5C542";
+                case Engine.Kind.Tags.DuckRace: return "#57D18A";
+                case Engine.Kind.Tags.Punch: return "#6CB6FF";
+                case Engine.Kind.Tags.React: return "#C792EA";
+                case Engine.Kind.Tags.Ror: return "#5C6370";
+                case Engine.Kind.Tags.VsBattle: return "#D0D4DA";
+                case Engine.Kind.Tags.Plinko: return "#FF8A65";
+                // Fallback colour, so a new Kind still renders without a change here.
+                default: return "#9AA4B2";
+            }
+        }
+    }
+}
