@@ -185,6 +185,10 @@ public static partial class Terminal
                 if (args.Head == "off") return FSharpResult<Command, string>.NewOk(Command.NewDemo(false));
             }
 
+            // "times" takes the rest of the line as typed, so the team names keep their spaces.
+            if (words.Head == "times" && !args.IsEmpty)
+                return parseTeams(line.TrimStart()[5..]);
+
             if (words.Head == "reset" && args.IsEmpty) return FSharpResult<Command, string>.NewOk(Command.Reset);
             if (words.Head == "status" && args.IsEmpty) return FSharpResult<Command, string>.NewOk(Command.Status);
 

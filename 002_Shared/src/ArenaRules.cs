@@ -2,10 +2,10 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using App.Shared;
-using Live;
+using static Live;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using Protocol;
+using static Protocol;
 
 public static class ArenaRules
 {
@@ -129,7 +129,7 @@ public static class ArenaRules
         string text = ((LiveEvent.Chat)@event)._text;
         string command = (text.Trim());
         // Blue is checked first, so if both commands are set to the same text, blue wins.
-        FSharpOption<Team> chosen = (command.Equals(config.BlueCommand, StringComparison.OrdinalIgnoreCase)) ? FSharpOption<Team>.Some(Team.Blue) : ((command.Equals(config.RedCommand, StringComparison.OrdinalIgnoreCase)) ? FSharpOption<Team>.Some(Team.Red) : null);
+        FSharpOption<Team> chosen = (command.Equals(config.JoinBlue, StringComparison.OrdinalIgnoreCase)) ? FSharpOption<Team>.Some(Team.Blue) : ((command.Equals(config.JoinRed, StringComparison.OrdinalIgnoreCase)) ? FSharpOption<Team>.Some(Team.Red) : null);
         if (chosen != null)
         {
             Team team = chosen.Value;
@@ -160,7 +160,7 @@ public static class ArenaRules
                     tiers.IsEmpty
                     ? "não há faixas de moedas configuradas"
                     : gift.Coins > 0
-                        ? $"vale {ArenaConfig.coins(gift.Coins)}, menos que a primeira faixa ({ArenaConfig.coins(tiers.Head.MinCoins)})"
+                        ? $"vale {ArenaConfig.coins(gift.Coins)}, menos que a primeira faixa ({ArenaConfig.coins(tiers.Head.From)})"
                         : "o valor dele em moedas não veio";
                 return new ArenaRules.Outcome((state), (nothing.commands), (ListModule.Singleton($"{name} (id {gift.Id}) não cria monstro: {reason}")));
             }

@@ -67,6 +67,16 @@ public static class GameLauncher
             : FSharpList<string>.Cons(dev, FSharpList<string>.Empty);
     }
 
+    /// <summary>Ok with the first candidate that exists, else Error with every place searched.</summary>
+    public static FSharpResult<string, FSharpList<string>> find(GameFiles game)
+    {
+        var all = candidates(game);
+        var found = ListModule.TryFind(FSharpFunc<string, bool>.FromConverter(File.Exists), all);
+        return found != null
+            ? FSharpResult<string, FSharpList<string>>.NewOk(found.Value)
+            : FSharpResult<string, FSharpList<string>>.NewError(all);
+    }
+
     [Serializable]
     public sealed class Exited : IEquatable<Exited>, IComparable<Exited>, IComparable
     {

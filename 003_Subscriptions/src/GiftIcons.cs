@@ -31,6 +31,9 @@ public static partial class GiftIcons{
         }));
     }
 
+    /// The TryWith handler of load: an icon that fails to load is None.
+    internal static FSharpAsync<FSharpOption<Bitmap>> nm(Exception ex) => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(FSharpOption<Bitmap>.None);
+
     static async Task<FSharpOption<Bitmap>> loadCached(Live.GiftInfo gift){
         string file = Path.Combine(folder, gift.Id + ".img");
         // The cache is keyed by gift Id alone, and a file is written only after a complete

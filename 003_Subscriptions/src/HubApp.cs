@@ -66,6 +66,11 @@ public static partial class HubApp {
 
     public class App : Application {
 
+        public override void Initialize() {
+            Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
+            RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
+        }
+
         public override void OnFrameworkInitializationCompleted() {
             // Only a classic desktop lifetime gets a main window; under any other lifetime none is
             // opened here.

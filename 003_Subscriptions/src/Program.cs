@@ -9,8 +9,8 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using Model;
-using Protocol;
+using static Model;
+using static Protocol;
 
 public static partial class Views
 {
@@ -21,7 +21,7 @@ public static partial class Views
         // The key ties the number box, monster picker and remove-button subscription to this
         // tier's id, so FuncUI re-patches their handlers when the row now shows a different tier
         // instead of keeping one bound to the old tier.
-        string key = $"tier-{tier.id}";
+        string key = $"tier-{tier.Key}";
         // An empty example list shows a fixed notice rather than an empty "ex.:" prefix.
         FSharpList<string> ex = tierExamples(model, tier);
         string exTxt = ex.IsEmpty
@@ -32,15 +32,15 @@ public static partial class Views
         // shown power without touching the monster.
         return row(ListModule.OfArray(new IView[]
         {
-            numberBox(tier.lowerBound, 1, 1000000, 1, key, new SetTierFromHandler(dispatch, tier)),
+            numberBox(tier.From, 1, 1000000, 1, key, new SetTierFromHandler(dispatch, tier)),
             View(
                 Prop<TextBlock, string>(TextBlock.TextProperty, tierEnd(model, tier)),
                 Prop<TextBlock, double>(Layoutable.WidthProperty, 120.0),
                 Prop<TextBlock, VerticalAlignment>(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center)),
             label("→"),
-            monsterPicker(tier.monster, key, new MonsterPickHandler(dispatch, tier)),
+            monsterPicker(tier.Monster, key, new MonsterPickHandler(dispatch, tier)),
             View(
-                Prop<TextBlock, string>(TextBlock.TextProperty, PowerModule.label(ArenaConfig.powerOf(tier.lowerBound))),
+                Prop<TextBlock, string>(TextBlock.TextProperty, PowerModule.label(ArenaConfig.powerOf(tier.From))),
                 Prop<TextBlock, FontWeight>(Avalonia.Controls.Documents.TextElement.FontWeightProperty, FontWeight.SemiBold),
                 Foreground<TextBlock>("#F5C542"),
                 Prop<TextBlock, double>(Layoutable.WidthProperty, 56.0),
@@ -83,7 +83,7 @@ public static partial class Views
                         hint($"id {gift.Id} · {price(gift)}"))),
                 View(
                     Prop<TextBlock, int>(Grid.ColumnProperty, 2),
-                    Prop<TextBlock, string>(TextBlock.TextProperty, "→ " + GiftCatalog.monsterFor(DraftModule.tiers(model.draft), gift)),
+                    Prop<TextBlock, string>(TextBlock.TextProperty, "→ " + GiftCatalog.monsterFor(DraftModule.tiers(model.Draft), gift)),
                     Prop<TextBlock, VerticalAlignment>(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center))));
     }
 

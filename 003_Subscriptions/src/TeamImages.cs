@@ -7,7 +7,7 @@ using Avalonia.Threading;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Protocol;
+using static Protocol;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -100,7 +100,7 @@ public static class TeamImages
                 string path = Path.Combine(ArenaConfig.teamImagesFolder,
                     Wire.name(team) + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".png");
 
-                resized.Save(path, PngBitmapEncoderOptions.Default);
+                resized.Save(path);
 
                 // Width and Height carry the original pixel size, not the size of the saved
                 // preview; resized is not disposed here because the caller receives it.
@@ -112,6 +112,15 @@ public static class TeamImages
                 return FSharpResult<Imported, string>.NewError($"não consegui abrir a foto {file.Name}: {e.Message}");
             }
         });
+
+    /// <summary>
+    /// A warning for a photo much smaller than the 512-pixel side import keeps: with its larger
+    /// side under 256 pixels it shows blurry on the tower. None when the size is fine.
+    /// </summary>
+    public static FSharpOption<string> sizeWarning(Imported image) =>
+        Math.Max(image.Width, image.Height) < 256
+            ? FSharpOption<string>.Some($"a foto tem só {image.Width}x{image.Height} pixels e vai aparecer borrada no jogo: use uma com pelo menos 512 pixels de lado")
+            : FSharpOption<string>.None;
 
     public static FSharpAsync<FSharpOption<Bitmap>> preview(string path) =>
         Defer(async () =>

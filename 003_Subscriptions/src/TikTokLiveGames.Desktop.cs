@@ -10,7 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Model;
+using static Model;
 using ViewBuilder = Avalonia.FuncUI.DSL.ViewBuilder;
 using SubPatchOptions = Avalonia.FuncUI.DSL.SubPatchOptions;
 using NoComparer = Microsoft.FSharp.Core.FSharpValueOption<Microsoft.FSharp.Core.FSharpFunc<System.Tuple<object, object>, bool>>;
@@ -23,7 +23,7 @@ public static partial class Views
         ListCollector<IView> children = new ListCollector<IView>();
         // A pending fetch is any non-null GiftListFetch; it drives both the button label and its
         // enabled state.
-        bool isLoading = model.GiftListFetch != null;
+        bool isLoading = model.GiftFetch != null;
         IAttr<StackPanel> iAttr = AttrBuilder<StackPanel>.CreateProperty<double>(StackPanel.SpacingProperty, 4.0, NoComparer.ValueNone);
         string text = isLoading ? "Buscando a lista..." : "Atualizar lista de presentes";
         string text2 = text;
@@ -33,7 +33,7 @@ public static partial class Views
         IView element = ViewBuilder.Create<Button>(ListModule.OfArray(new IAttr<Button>[]
         {
             AttrBuilder<Button>.CreateProperty<string>(ContentControl.ContentProperty, text2, NoComparer.ValueNone),
-            AttrBuilder<Button>.CreateProperty<bool>(InputElement.IsEnabledProperty, !isLoading && model.BusyOperation == null, NoComparer.ValueNone),
+            AttrBuilder<Button>.CreateProperty<bool>(InputElement.IsEnabledProperty, !isLoading && model.Relay == null, NoComparer.ValueNone),
             AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, subscribe, deferSubscriptions)
         }));
         children.Add(row(ListModule.OfArray(new IView[]
@@ -42,7 +42,7 @@ public static partial class Views
             ViewBuilder.Create<TextBlock>(
             ListModule.OfArray(new IAttr<TextBlock>[]
             {
-                    AttrBuilder<TextBlock>.CreateProperty<string>(TextBlock.TextProperty, GiftCatalog.summary(model.Settings.Gifts), NoComparer.ValueNone),
+                    AttrBuilder<TextBlock>.CreateProperty<string>(TextBlock.TextProperty, GiftCatalog.summary(model.Engine.Gifts), NoComparer.ValueNone),
                     Avalonia.FuncUI.DSL.TextElement.__n1571bc6132b10dfafb4f0dae<TextBlock>("#7C8592"),
                     AttrBuilder<TextBlock>.CreateProperty<double>(Avalonia.Controls.Documents.TextElement.FontSizeProperty, 12.0, NoComparer.ValueNone),
                     AttrBuilder<TextBlock>.CreateProperty<TextWrapping>(TextBlock.TextWrappingProperty, TextWrapping.Wrap, NoComparer.ValueNone),
@@ -52,7 +52,7 @@ public static partial class Views
             )
         })));
         // No status line is added until a fetch has produced a result; null means none yet.
-        FSharpOption<FSharpResult<string, string>> fetchResult = model.GiftListResult;
+        FSharpOption<FSharpResult<string, string>> fetchResult = model.GiftNotice;
         if (fetchResult != null)
         {
             FSharpResult<string, string> of = fetchResult.Value;

@@ -139,25 +139,11 @@ public static partial class Update
     }
 
     /// <summary>
-    /// Opens the local WebSocket server on port 8765 once at startup. A failure, for example the
-    /// port already being in use, becomes ServerFailed instead of crashing the hub.
+    /// Opens the local WebSocket server on port 8765 once at startup (see ServerStarter). A
+    /// failure, for example the port already being in use, becomes ServerFailed instead of
+    /// crashing the hub.
     /// </summary>
-    internal static MsgCmd startServer { get; } =
-        ListModule.Singleton(FromAction<Dispatch>(dispatch =>
-        {
-            try
-            {
-                // Server notices are forwarded as GameNotice messages, so client counts and game
-                // events reach update on the message loop.
-                var server = new GameServer.Server(8765, FromAction<GameServer.Notice>(x => dispatch.Invoke(Model.Msg.NewGameNotice(x))));
-                server.Start();
-                dispatch.Invoke(Model.Msg.NewServerStarted(server));
-            }
-            catch (Exception ex)
-            {
-                dispatch.Invoke(Model.Msg.NewServerFailed($"não deu para abrir a porta {8765} ({ex.Message}). O servidor de teste ou outro hub está aberto?"));
-            }
-        }));
+    internal static MsgCmd startServer => App.Subscriptions.MessageSubscriptions.Handlers;
 
     /// <summary>
     /// Builds the URL passed to the game. It falls back to 8765 when the server has not started,
@@ -387,7 +373,7 @@ public static partial class Update
             {
                 // The live log stays None here, so RelayStarted reports that messages are not
                 // recorded.
-                FSharpOption<LiveLog.LiveLog> liveLog = null;
+                FSharpOption<LiveLog.LogWriter> liveLog = null;
                 var relay = Relay.Relay.Start(name, FromAction<Relay.Notice>(x => dispatch.Invoke(Model.Msg.NewRelayNotice(x))), null);
 
                 if (relay.IsOk)
@@ -1632,7 +1618,7 @@ public static partial class Update
             model.Relay, model.GiftFetch, model.GiftNotice, model.LiveLog,
             model.Live, model.Server, model.ServerError, model.GameClients,
             model.Game, model.Arena, model.Log, model.GiftSearch,
-            model.Icons, model.IconsRequested, model.Previews.Add(image.imagePath, image.previewBitmap), warnings,
+            model.Icons, model.IconsRequested, model.Previews.Add(image.Path, image.Preview), warnings,
             model.SimUser, model.SimCoins, model.SimRepeats, model.SimLikes);
 
         return updateDraft<Model.Msg>(
@@ -1640,7 +1626,7 @@ public static partial class Update
                 d.JoinBlue, d.JoinRed, d.LikesOn, d.LikesEvery, d.LikesMonster, d.Tiers,
                 Protocol.PerTeam.update<Model.LookDraft>(
                     team,
-                    FromFunc((Model.LookDraft l) => new Model.LookDraft(l.Name, FSharpOption<string>.Some(image.imagePath))),
+                    FromFunc((Model.LookDraft l) => new Model.LookDraft(l.Name, FSharpOption<string>.Some(image.Path))),
                     d.Teams),
                 d.TowerHp)),
             next);

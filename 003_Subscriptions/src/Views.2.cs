@@ -34,33 +34,33 @@ public static partial class Views
 
         var children = new List<IView>();
 
-        if (LicenseOnline.needsCode(model.LicStatus))
+        if (LicenseOnline.needsCode(model.License))
         {
             // The field and the activate button are disabled while LicBusy is set, so the code
             // cannot be edited or sent again during an activation.
             var textBox = Avalonia.FuncUI.DSL.ViewBuilder.Create<TextBox>(ListModule.OfSeq(new IAttr<TextBox>[]
             {
-                AttrBuilder<TextBox>.CreateProperty<string>(TextBox.TextProperty, model.LicDigit, NoComparer),
+                AttrBuilder<TextBox>.CreateProperty<string>(TextBox.TextProperty, model.ActivationCode, NoComparer),
                 AttrBuilder<TextBox>.CreateProperty<string>(TextBox.PlaceholderTextProperty, "código de ativação: TLG-XXXX-XXXX-XXXX", NoComparer),
                 AttrBuilder<TextBox>.CreateProperty<double>(Layoutable.WidthProperty, 340.0, NoComparer),
-                AttrBuilder<TextBox>.CreateProperty<bool>(InputElement.IsEnabledProperty, !model.LicBusy, NoComparer),
+                AttrBuilder<TextBox>.CreateProperty<bool>(InputElement.IsEnabledProperty, !model.Activating, NoComparer),
                 AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new ActivationCodeHandler(dispatch), null)
             }));
             children.Add(textBox);
 
             // The button label shows that work is in progress for the same busy period in which
             // the button is disabled.
-            var s = model.LicBusy ? "Ativando..." : "Ativar";
+            var s = model.Activating ? "Ativando..." : "Ativar";
             var activateButton = Avalonia.FuncUI.DSL.ViewBuilder.Create<Button>(ListModule.OfSeq(new IAttr<Button>[]
             {
                 AttrBuilder<Button>.CreateProperty<object>(ContentControl.ContentProperty, s, NoComparer),
                 ClassesAttr<Button>(ListModule.OfSeq(new[] { "accent" })),
-                AttrBuilder<Button>.CreateProperty<bool>(InputElement.IsEnabledProperty, !model.LicBusy, NoComparer),
+                AttrBuilder<Button>.CreateProperty<bool>(InputElement.IsEnabledProperty, !model.Activating, NoComparer),
                 AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new ActivateClickHandler(dispatch), null)
             }));
             children.Add(activateButton);
         }
-        if (LicenseOnline.needsPass(model.LicStatus))
+        if (LicenseOnline.needsPass(model.License))
         {
             // The purchase button has no busy state, so it stays clickable while an activation is
             // running.

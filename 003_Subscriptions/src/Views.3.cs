@@ -12,8 +12,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using Live;
-using Model;
+using static Live;
+using static Model;
 using ViewBuilder = Avalonia.FuncUI.DSL.ViewBuilder;
 
 public static partial class Views
@@ -21,13 +21,13 @@ public static partial class Views
   /// <summary>The Live tab: join the room and see the feed.</summary>
   internal static IView liveTab(AppModel model, FSharpFunc<Msg, Unit> dispatch)
   {
-    var conectado = model.lw != null;
+    var conectado = model.Relay != null;
     var stackItems = new List<IView>();
     var rowItems = new List<IView>();
     stackItems.Add(gameBar(model, dispatch));
     rowItems.Add(rowTitle("Live"));
 
-    var acesso = model.ls;
+    var acesso = model.License;
     License.License usuario = null;
     switch (acesso)
     {
@@ -44,7 +44,7 @@ public static partial class Views
         {
           rowItems.Add(label("@"));
           rowItems.Add(ViewBuilder.Create<TextBox>(ListModule.OfArray(new IAttr<TextBox>[]{
-            propAttr<TextBox, string>(TextBox.TextProperty, model.lr),
+            propAttr<TextBox, string>(TextBox.TextProperty, model.Username),
             propAttr<TextBox, string>(TextBox.PlaceholderTextProperty, "usuário do TikTok"),
             propAttr<TextBox, double>(Layoutable.WidthProperty, 240),
             propAttr<TextBox, bool>(InputElement.IsEnabledProperty, !conectado),
@@ -64,18 +64,18 @@ public static partial class Views
 
     // While a licence check is running and no connection exists, the button is disabled and its
     // text reports the check; a live connection can always be dropped.
-    var textoBotao = conectado ? "Desconectar" : model.lt ? "Conferindo a licença..." : "Conectar na live";
+    var textoBotao = conectado ? "Desconectar" : model.LicenseChecking ? "Conferindo a licença..." : "Conectar na live";
     var classesBotao = conectado ? FSharpList<string>.Empty : FSharpList<string>.Cons("accent", FSharpList<string>.Empty);
     rowItems.Add(ViewBuilder.Create<Button>(ListModule.OfArray(new IAttr<Button>[]{
       propAttr<Button, object>(ContentControl.ContentProperty, textoBotao),
       classesAttr<Button>(classesBotao),
-      propAttr<Button, bool>(InputElement.IsEnabledProperty, conectado || !model.lt),
+      propAttr<Button, bool>(InputElement.IsEnabledProperty, conectado || !model.LicenseChecking),
       AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new ActivateClickHandler2(dispatch), null)})));
     stackItems.Add(row(ListModule.OfSeq(rowItems)));
 
-    var status = model.ls;
+    var status = model.License;
     // The block warning waits until no check is running, so a stale result is not shown mid-check.
-    var bloqueado = LicenseOnline.isBlocked(status) && !model.lt;
+    var bloqueado = LicenseOnline.isBlocked(status) && !model.LicenseChecking;
     if (bloqueado)
     {
       stackItems.Add(iy("#FF8A65", LicenseOnline.describe(status) + ". " + LicenseOnline.advice(status)));
@@ -89,7 +89,7 @@ public static partial class Views
 
     // Activation input is hidden during a check so a code or pass is not sent while another
     // request is running.
-    if (!model.lt && (LicenseOnline.needsCode(model.ls) || LicenseOnline.needsPass(model.ls)))
+    if (!model.LicenseChecking && (LicenseOnline.needsCode(model.License) || LicenseOnline.needsPass(model.License)))
     {
       stackItems.Add(activationRow(model, dispatch));
     }
@@ -103,7 +103,7 @@ public static partial class Views
     var limpar = ViewBuilder.Create<Button>(ListModule.OfArray(new IAttr<Button>[]{
       propAttr<Button, Dock>(DockPanel.DockProperty, Dock.Right),
       propAttr<Button, object>(ContentControl.ContentProperty, "Limpar histórico"),
-      propAttr<Button, bool>(InputElement.IsEnabledProperty, !model.mg.IsEmpty),
+      propAttr<Button, bool>(InputElement.IsEnabledProperty, !model.Log.IsEmpty),
       AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new ClearHistoryClickHandler(dispatch), null)}));
 
     var cabecalho = ViewBuilder.Create<DockPanel>(ListModule.OfArray(new IAttr<DockPanel>[]{
@@ -112,7 +112,7 @@ public static partial class Views
       childrenAttr<DockPanel>(new IView[]{
         limpar,
         ViewBuilder.Create<TextBlock>(ListModule.OfArray(new IAttr<TextBlock>[]{
-          propAttr<TextBlock, string>(TextBlock.TextProperty, "Histórico (" + model.mg.Length.ToString(CultureInfo.InvariantCulture) + ")"),
+          propAttr<TextBlock, string>(TextBlock.TextProperty, "Histórico (" + model.Log.Length.ToString(CultureInfo.InvariantCulture) + ")"),
           propAttr<TextBlock, FontWeight>(TextElement.FontWeightProperty, FontWeight.SemiBold),
           propAttr<TextBlock, VerticalAlignment>(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center)}))})}));
 
@@ -130,7 +130,7 @@ public static partial class Views
   {
     // Returns the smallest coin value among the configured tiers that passes the above-tier
     // filter, or None when no tier follows, so the last tier is open-ended.
-    return ListModule.TryHead(ListModule.Sort(ListModule.Filter(new AboveTierFilter(tier), ListModule.Map(CoinsSelector.Instance, model.lp.ll))));
+    return ListModule.TryHead(ListModule.Sort(ListModule.Filter(new AboveTierFilter(tier), ListModule.Map(CoinsSelector.Instance, model.Draft.Tiers))));
   }
 
   internal static string tierEnd(AppModel model, TierRow tier)
@@ -144,17 +144,17 @@ public static partial class Views
     // only the unit word is returned; otherwise the range ends one coin below the next tier's
     // start. Example: tier at 10 with next at 50 gives "a 49 moedas", tier at 1 with next at 2
     // gives "moeda".
-    if (_arg1.Value - 1 != tier.lc)
+    if (_arg1.Value - 1 != tier.From)
     {
       return "a " + (_arg1.Value - 1).ToString(CultureInfo.InvariantCulture) + " moedas";
     }
-    return tier.lc == 1 ? "moeda" : "moedas";
+    return tier.From == 1 ? "moeda" : "moedas";
   }
 
   internal static FSharpList<string> tierExamples(AppModel model, TierRow tier)
   {
     var _arg1 = nextFrom(model, tier);
-    ICollection<GiftInfo> gifts = model.lo.Gifts.Gifts.Values;
+    ICollection<GiftInfo> gifts = model.Engine.Gifts.Gifts.Values;
     // Gifts are ordered before names are deduplicated, so the up to four examples are the first
     // distinct names in that order, not an arbitrary pick from the dictionary.
     return SeqModule.ToList(SeqModule.Truncate(4, SeqModule.Distinct(SeqModule.Map(GiftNameSelector.Instance, SeqModule.SortBy(GiftDiamondsNameSelector.Instance, SeqModule.Filter(new GiftInTierPredicate(tier, _arg1), gifts))))));

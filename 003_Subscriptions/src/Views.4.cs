@@ -24,19 +24,19 @@ public static partial class Views
     /// fields, then the photo buttons with any error.
     /// </summary>
     internal static IView teamEditor(AppModel model, FSharpFunc<Msg, Unit> dispatch, Team team) {
-  var ld = PerTeam.get<LookDraft>(team, model.lp.lm);
+  var ld = PerTeam.get<LookDraft>(team, model.Draft.Teams);
   // Blue teams get a blue ring and all others a red one; the string is parsed by brush, so it must
   // stay a valid colour literal.
   var title = team.IsBlue ? "#4F8BFF" : "#FF5A5F";
   // The command box shows the team's current chat command from model.lp, chosen by team colour
   // like the title colour above.
-  var placeholder = team.IsBlue ? model.lp.lg : model.lp.lh;
+  var placeholder = team.IsBlue ? model.Draft.JoinBlue : model.Draft.JoinRed;
   // Blue and red each have their own join message, so the command box maps its text through the
   // mapper for this team.
   var valueCommandChanged = team.IsBlue ? (FSharpFunc<string, Msg>)JoinBlueMessageMapper.Instance : (FSharpFunc<string, Msg>)JoinRedMessageMapper.Instance;
   // The photo is looked up by its key in model.mk; a key with no loaded bitmap yields None, so the
   // preview falls back to the text placeholder instead of failing.
-  FSharpOption<Bitmap> map = ld.lf == null ? null : MapModule.TryFind<string, Bitmap>(ld.lf.Value, model.mk);
+  FSharpOption<Bitmap> map = ld.Image == null ? null : MapModule.TryFind<string, Bitmap>(ld.Image.Value, model.Previews);
   // UniformToFill crops the photo to fill the circular 64 by 64 border, and ClipToBounds on that
   // border trims the corners to the circle.
   IView preview = map != null
@@ -54,16 +54,16 @@ public static partial class Views
   var photoRow = new List<IView>
   {
       view<Button>(
-          prop<Button, string>(ContentControl.ContentProperty, ld.lf != null ? "Trocar foto..." : "Escolher foto..."),
+          prop<Button, string>(ContentControl.ContentProperty, ld.Image != null ? "Trocar foto..." : "Escolher foto..."),
           AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new PickTeamImageHandler(dispatch, team), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team)))),
       view<Button>(
           prop<Button, string>(ContentControl.ContentProperty, "Tirar foto"),
-          prop<Button, bool>(InputElement.IsEnabledProperty, ld.lf != null),
+          prop<Button, bool>(InputElement.IsEnabledProperty, ld.Image != null),
           AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new RemoveTeamImageHandler(dispatch, team), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team))))
   };
   // A team error, when one is recorded in model.ml, joins the photo row so it sits beside the
   // choose and remove buttons; without one the row holds only the two buttons.
-  if (MapModule.TryFind<Team, string>(team, model.ml) is FSharpOption<string> a)
+  if (MapModule.TryFind<Team, string>(team, model.ImageWarnings) is FSharpOption<string> a)
   {
       photoRow.Add(view<TextBlock>(
           prop<TextBlock, string>(TextBlock.TextProperty, a.Value),
@@ -95,7 +95,7 @@ public static partial class Views
                   {
                       label("Nome"),
                       view<TextBox>(
-                          prop<TextBox, string>(TextBox.TextProperty, ld.le),
+                          prop<TextBox, string>(TextBox.TextProperty, ld.Name),
                           prop<TextBox, double>(Layoutable.WidthProperty, 200.0),
                           prop<TextBox, int>(TextBox.MaxLengthProperty, 16),
                           AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new TeamNameChangedHandler(dispatch, team), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team)))),

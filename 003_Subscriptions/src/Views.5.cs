@@ -25,15 +25,15 @@ public static partial class Views
     // Holds the gift card's rows so the tier hint can be appended conditionally. Close() is called
     // once when the card is built, and the collector is not reused after that.
     ListCollector<IView> collector = new ListCollector<IView>();
-    ArenaConfig.Config cfg = model.lo.Config;
+    ArenaConfig.Config cfg = model.Engine.Config;
     // The gift row reads coins and repeats from the model. The button sends the gift using
     // whatever values the model currently holds.
     collector.Add(row(ListModule.OfArray(new IView[]
     {
       label("Presente de"),
-      numberBox(model.mn, 1, 1000000, 1, "sim-coins", new CoinsChangeHandler(dispatch)),
+      numberBox(model.SimCoins, 1, 1000000, 1, "sim-coins", new CoinsChangeHandler(dispatch)),
       label("moedas, repetições"),
-      numberBox(model.mo, 1, 100, 1, "sim-repeats", new RepeatsChangeHandler(dispatch)),
+      numberBox(model.SimRepeats, 1, 100, 1, "sim-repeats", new RepeatsChangeHandler(dispatch)),
       ViewBuilder.Create<Button>(ListModule.OfArray(new IAttr<Button>[]
       {
         AttrBuilder<Button>.CreateProperty<object>(ContentControl.ContentProperty, "Mandar presente", noComparer),
@@ -43,7 +43,7 @@ public static partial class Views
     // Looks up the tier for the current coin value in the saved config, not in any unsaved edits.
     // So the hint matches what a simulated gift would really trigger. A null option means the
     // value is below the first tier.
-    FSharpOption<ArenaConfig.CoinTier> tier = ArenaConfig.tierFor(model.mn, cfg.Tiers);
+    FSharpOption<ArenaConfig.CoinTier> tier = ArenaConfig.tierFor(model.SimCoins, cfg.Tiers);
     if (tier != null)
       collector.Add(hint($"cria 1 {Protocol.Wire.name<Protocol.Monster>(tier.Value.Monster)} {Protocol.PowerModule.label(ArenaConfig.powerOf(tier.Value.From))} por repetição (regras salvas)"));
     else
@@ -70,9 +70,9 @@ public static partial class Views
               label("Espectador"),
               ViewBuilder.Create<TextBox>(ListModule.OfArray(new IAttr<TextBox>[]
               {
-                AttrBuilder<TextBox>.CreateProperty<string>(TextBox.TextProperty, model.lo.Demo ? "teste" : model.mm, noComparer),
+                AttrBuilder<TextBox>.CreateProperty<string>(TextBox.TextProperty, model.Engine.Demo ? "teste" : model.SimUser, noComparer),
                 AttrBuilder<TextBox>.CreateProperty<double>(Layoutable.WidthProperty, 200.0d, noComparer),
-                AttrBuilder<TextBox>.CreateProperty<bool>(InputElement.IsEnabledProperty, !(model.lo.Demo), noComparer),
+                AttrBuilder<TextBox>.CreateProperty<bool>(InputElement.IsEnabledProperty, !(model.Engine.Demo), noComparer),
                 AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new SimUserChangedHandler(dispatch), null)
               }))
             }))
@@ -98,7 +98,7 @@ public static partial class Views
           {
             row(ListModule.OfArray(new IView[]
             {
-              numberBox(model.mp, 1, 1000, 15, "sim-likes", new LikesChangeHandler(dispatch)),
+              numberBox(model.SimLikes, 1, 1000, 15, "sim-likes", new LikesChangeHandler(dispatch)),
               label("likes"),
               ViewBuilder.Create<Button>(ListModule.OfArray(new IAttr<Button>[]
               {

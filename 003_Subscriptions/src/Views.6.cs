@@ -23,7 +23,7 @@ public static partial class Views
 
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.Activate);
+            return dispatch.Invoke(Model.Msg.RequestActivation);
         }
     }
 
@@ -38,7 +38,7 @@ public static partial class Views
 
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.OpenShop);
+            return dispatch.Invoke(Model.Msg.OpenPlans);
         }
     }
 
@@ -98,7 +98,7 @@ public static partial class Views
 
         public override int Invoke(Model.TierRow tier)
         {
-            return tier.coins;
+            return tier.From;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ public static partial class Views
         /// </summary>
         public override bool Invoke(Live.GiftInfo gift)
         {
-            if (gift.Diamonds >= tier.coins)
+            if (gift.Coins >= tier.From)
             {
                 // F# represents None as null, so a null next marks the highest tier, which has no
                 // upper bound and takes every gift at or above tier.coins.
@@ -140,7 +140,7 @@ public static partial class Views
                 }
                 // The upper bound is exclusive. A gift priced exactly at the next threshold is
                 // left for that tier, so it is not counted twice.
-                return gift.Diamonds < next.Value;
+                return gift.Coins < next.Value;
             }
             return false;
         }
@@ -158,7 +158,7 @@ public static partial class Views
         /// </summary>
         public override System.Tuple<int, string> Invoke(Live.GiftInfo gift)
         {
-            return new System.Tuple<int, string>(gift.Diamonds, gift.Name);
+            return new System.Tuple<int, string>(gift.Coins, gift.Name);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ public static partial class Views
         /// </summary>
         public override Unit Invoke(int n)
         {
-            return dispatch.Invoke(Model.Msg.NewSetTierFrom(tier.min, n));
+            return dispatch.Invoke(Model.Msg.NewSetTierFrom(tier.Key, n));
         }
     }
 
@@ -222,7 +222,7 @@ public static partial class Views
         /// </summary>
         public override Unit Invoke(Protocol.Monster m)
         {
-            return dispatch.Invoke(Model.Msg.NewSetTierMonster(tier.min, m));
+            return dispatch.Invoke(Model.Msg.NewSetTierMonster(tier.Key, m));
         }
     }
 
@@ -243,7 +243,7 @@ public static partial class Views
         /// </summary>
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.NewRemoveTier(tier.min));
+            return dispatch.Invoke(Model.Msg.NewRemoveTier(tier.Key));
         }
     }
 
@@ -395,7 +395,7 @@ public static partial class Views
 
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.SaveConfig);
+            return dispatch.Invoke(Model.Msg.Save);
         }
     }
 
@@ -410,7 +410,7 @@ public static partial class Views
 
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.DiscardDraft);
+            return dispatch.Invoke(Model.Msg.Discard);
         }
     }
 
@@ -491,7 +491,7 @@ public static partial class Views
         /// </summary>
         public override bool Invoke(ArenaConfig.CoinTier tier)
         {
-            return tier.Monster.Equals(draft.likesMonster, LanguagePrimitives.GenericEqualityComparer);
+            return tier.Monster.Equals(draft.LikesMonster, LanguagePrimitives.GenericEqualityComparer);
         }
     }
 
@@ -642,7 +642,7 @@ public static partial class Views
 
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.SimSendGift);
+            return dispatch.Invoke(Model.Msg.SendCoins);
         }
     }
 
@@ -672,31 +672,28 @@ public static partial class Views
 
         public override Unit Invoke(RoutedEventArgs args)
         {
-            return dispatch.Invoke(Model.Msg.SimSendLikes);
+            return dispatch.Invoke(Model.Msg.SendLikes);
         }
     }
 
-    // Bot card accent per Kind.
+    // The log line colour per Kind.
     public static class Colors
     {
         /// <summary>
-        /// Maps each Kind case to a fixed hex colour. Any case not listed, including ones added
+        /// Maps each Kind case to a brush of a fixed colour. Any case not listed, including ones added
         /// later, gets the neutral grey at the default.
         /// </summary>
-        public static string ofKind(Engine.Kind kind)
+        public static Avalonia.Media.IBrush ofKind(Engine.Kind kind) => new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.Parse(kind.Tag switch
         {
-            switch (kind.Tag)
-            {
-                case Engine.Kind.Tags.CoinFlip: return "#F5C542";
-                case Engine.Kind.Tags.DuckRace: return "#57D18A";
-                case Engine.Kind.Tags.Punch: return "#6CB6FF";
-                case Engine.Kind.Tags.React: return "#C792EA";
-                case Engine.Kind.Tags.Ror: return "#5C6370";
-                case Engine.Kind.Tags.VsBattle: return "#D0D4DA";
-                case Engine.Kind.Tags.Plinko: return "#FF8A65";
-                // Fallback colour, so a new Kind still renders without a change here.
-                default: return "#9AA4B2";
-            }
-        }
+            Engine.Kind.Tags.Info => "#D0D4DA",
+            Engine.Kind.Tags.Warning => "#FF8A65",
+            Engine.Kind.Tags.Live => "#57D18A",
+            Engine.Kind.Tags.Arena => "#C792EA",
+            Engine.Kind.Tags.Game => "#6CB6FF",
+            Engine.Kind.Tags.Command => "#5C6370",
+            Engine.Kind.Tags.Gifts => "#F5C542",
+            // Fallback colour, so a new Kind still renders without a change here.
+            _ => "#9AA4B2"
+        }));
     }
 }

@@ -13,7 +13,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using Protocol;
+using static Protocol;
 using NoComparer = Microsoft.FSharp.Core.FSharpValueOption<Microsoft.FSharp.Core.FSharpFunc<System.Tuple<object, object>, bool>>;
 
 public static partial class Views
@@ -56,7 +56,7 @@ public static partial class Views
     {
         // Only exactly one coin takes the singular; zero reads "0 moedas" and 500 reads "500
         // moedas".
-        var coins = gift.Diamonds == 1 ? "1 moeda" : $"{gift.Diamonds} moedas";
+        var coins = gift.Coins == 1 ? "1 moeda" : $"{gift.Coins} moedas";
         // Type 1 marks a combo gift, so "10 moedas · combo" is shown.
         return gift.Type == 1 ? coins + " · combo" : coins;
     }
@@ -65,7 +65,7 @@ public static partial class Views
     internal static IView licenseInfo(Model.AppModel model)
     {
         string text, color;
-        switch (model.ls)
+        switch (model.License)
         {
             case LicenseOnline.Access.Unlicensed unlicensed:
                 // A missing license reads as not activated; every other unlicensed problem gets
@@ -130,13 +130,13 @@ public static partial class Views
         IView live;
         // The connection states are tested in this order and the first match wins; anything not
         // listed shows as no live.
-        if (model.ma.IsConnecting)
-            live = chip("#F5C542", "conectando em @" + model.lo.Source + "...");
-        else if (model.ma.IsConnected)
-            live = chip("#57D18A", "ao vivo: @" + model.lo.Source);
-        else if (model.ma.IsDisconnected)
+        if (model.Live.IsConnecting)
+            live = chip("#F5C542", "conectando em @" + model.Engine.Source + "...");
+        else if (model.Live.IsOnline)
+            live = chip("#57D18A", "ao vivo: @" + model.Engine.Source);
+        else if (model.Live.IsLost)
             live = chip("#FF8A65", "a live caiu ou terminou");
-        else if (model.ma.IsFailed)
+        else if (model.Live.IsFailed)
             live = chip("#FF5A5F", "não conectou na live");
         else
             live = chip("#6B7280", "sem live");
@@ -144,19 +144,19 @@ public static partial class Views
         IView game;
         // A non-null value here takes priority over every other game state, so the busy-port chip
         // hides any connection or closing state.
-        if (model.mc != null)
+        if (model.ServerError != null)
             game = chip("#FF5A5F", "porta do jogo ocupada");
-        else if (model.md != 0)
+        else if (model.GameClients != 0)
             game = chip("#57D18A", "jogo conectado");
-        else if (model.me.IsIdle)
+        else if (model.Game.IsClosed)
             game = chip("#6B7280", "jogo fechado");
-        else if (model.me.IsClosing)
+        else if (model.Game.IsClosing)
             game = chip("#F5C542", "fechando o jogo...");
         else
             game = chip("#F5C542", "esperando o jogo conectar");
 
-        var score = model.lo.Rules;
-        var teams = model.lo.Config.Teams;
+        var score = model.Engine.Rules;
+        var teams = model.Engine.Config.Teams;
 
         // The title docks left, so the status chips take the rest of the row and align right
         // inside it.

@@ -8,13 +8,14 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Engine;
+using static Engine;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
-using Model;
+using static Model;
 using static Microsoft.FSharp.Core.FSharpValueOption<Microsoft.FSharp.Core.FSharpFunc<System.Tuple<object, object>, bool>>;
 using DSL = Avalonia.FuncUI.DSL;
+using Types = Avalonia.FuncUI.Types;
 using ViewBuilder = Avalonia.FuncUI.DSL.ViewBuilder;
 
 public static partial class Views
@@ -32,7 +33,7 @@ public static partial class Views
             DSL.Decorator.cornerRadius<Border>(8d),
             DSL.Decorator.child<Border>(ViewBuilder.Create<ListBox>(ListModule.OfArray(new Types.IAttr<ListBox>[]
             {
-                AttrBuilder<ListBox>.CreateProperty<IEnumerable>(ItemsControl.ItemsSourceProperty, model.feed, ValueNone),
+                AttrBuilder<ListBox>.CreateProperty<IEnumerable>(ItemsControl.ItemsSourceProperty, model.Log, ValueNone),
                 DSL.TemplatedControl.background<ListBox>("Transparent"),
                 AttrBuilder<ListBox>.CreateProperty<IDataTemplate>(ItemsControl.ItemTemplateProperty,
                     DataTemplateView<Line>.create<Types.IView<DockPanel>, object>(LineRowView.Instance), ValueNone),
@@ -58,9 +59,9 @@ public static partial class Views
         // Each game state sets the launch button's label, accent and enabled flag; the
         // transitional Launching and Stopping states disable it so it cannot be clicked again
         // while a change is in progress.
-        switch (model.game.Tag)
+        switch (model.Game.Tag)
         {
-            case GameState.Tags.NotRunning:
+            case GameState.Tags.Closed:
             // Any tag not listed falls back to the NotRunning look, so every path assigns all
             // three launch values.
             default:
@@ -68,7 +69,7 @@ public static partial class Views
                 launchAccent = true;
                 launchEnabled = true;
                 break;
-            case GameState.Tags.Launching:
+            case GameState.Tags.Opening:
                 launchLabel = "Abrindo...";
                 launchAccent = true;
                 launchEnabled = false;
@@ -78,7 +79,7 @@ public static partial class Views
                 launchAccent = false;
                 launchEnabled = true;
                 break;
-            case GameState.Tags.Stopping:
+            case GameState.Tags.Closing:
                 launchLabel = "Fechando...";
                 launchAccent = false;
                 launchEnabled = false;
@@ -86,22 +87,22 @@ public static partial class Views
         }
 
         string statusText;
-        switch (model.game.Tag)
+        switch (model.Game.Tag)
         {
             // Running splits on gameFollow: a positive value shows the game as connected to the
             // hub, zero or less as still connecting, and both variants show the running path.
-            case GameState.Tags.Running when model.gameFollow > 0:
-                statusText = "aberto e conectado no hub · " + ((GameState.Running)model.game).Item.Path;
+            case GameState.Tags.Running when model.GameClients > 0:
+                statusText = "aberto e conectado no hub · " + ((GameState.Running)model.Game).Item.Path;
                 break;
             case GameState.Tags.Running:
-                statusText = "aberto, conectando no hub... · " + ((GameState.Running)model.game).Item.Path;
+                statusText = "aberto, conectando no hub... · " + ((GameState.Running)model.Game).Item.Path;
                 break;
             default:
                 // Once the game has stopped, a successful last result is shown after "fechado";
                 // any other state, including Launching and Stopping, leaves the status text empty.
-                if (model.game.IsNotRunning && model.last.IsOk)
+                if (model.Game.IsClosed && model.Arena.IsOk)
                 {
-                    statusText = "fechado · " + model.last.ResultValue;
+                    statusText = "fechado · " + model.Arena.ResultValue;
                     break;
                 }
 
@@ -112,9 +113,9 @@ public static partial class Views
         FSharpList<Types.IView> missingFile;
         // The missing-file notice appears only when the game is not running and the last result is
         // an error, whose value is the list of candidate paths that were searched.
-        if (model.game.IsNotRunning && model.last.IsError)
+        if (model.Game.IsClosed && model.Arena.IsError)
         {
-            var candidates = model.last.ErrorValue;
+            var candidates = model.Arena.ErrorValue;
             // Candidates are joined one per line, so two searched paths produce two lines between
             // "Procurei em:" and the export hint; an empty list leaves nothing between those
             // lines.

@@ -516,7 +516,7 @@ public static partial class GiftCatalog
             global::ArenaConfig.CoinTier value = fSharpOption2.Value;
             // The text is the monster's wire name, a space, then the label of the power derived
             // from the tier level.
-            return global::Protocol.Wire.name<global::Protocol.Monster>(value.Monster) + " " + global::Protocol.PowerModule.label(global::ArenaConfig.powerOf(value.Level));
+            return global::Protocol.Wire.name<global::Protocol.Monster>(value.Monster) + " " + global::Protocol.PowerModule.label(global::ArenaConfig.powerOf(value.From));
         }
         else
         {
