@@ -389,7 +389,8 @@ public static partial class Protocol
                     o["cmd"] = command.Tag == Command.Tags.Reset ? "reset" : "status";
                     break;
             }
-            return o.ToJsonString();
+            // Accented names stay readable in the hub's log instead of becoming \u escapes.
+            return o.ToJsonString(new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
     }
 
