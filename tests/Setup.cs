@@ -14,8 +14,7 @@ static class Setup
     [ModuleInitializer]
     internal static void Init()
     {
-        // The user's config folder must exist: GetFolderPath answers "" for a missing one.
-        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
     }

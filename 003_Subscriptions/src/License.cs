@@ -174,12 +174,13 @@ public static class LicenseOnline
         }
     }
 
-    /// <summary>What the hub may do: nothing without a licence, wait for the check of a stored
+    /// <summary>What the hub may do: anything with the development build's open access (which
+    /// nothing in this program gives), nothing without a licence, wait for the check of a stored
     /// one, or what the check said.</summary>
     [Serializable]
     public abstract class Access
     {
-        public static class Tags { public const int Unlicensed = 0; public const int Pending = 1; public const int Checked = 2; }
+        public static class Tags { public const int Allowed = 0; public const int Unlicensed = 1; public const int Pending = 2; public const int Checked = 3; }
 
         public static Access NewUnlicensed(License.Problem item) => new Unlicensed(item);
         public static Access NewPending(License.License item) => new Pending(item);
@@ -189,10 +190,13 @@ public static class LicenseOnline
         public bool IsUnlicensed => this is Unlicensed;
         public bool IsPending => this is Pending;
         public bool IsChecked => this is Checked;
-        /// <summary>Checked, and the answer allows the licence.</summary>
-        public bool IsAllowed => this is Checked c && c.item2 is Status.Allowed;
+        /// <summary>The open access, where the streamer types the @ of any live.</summary>
+        public bool IsAllowed => this is Allowed;
         /// <summary>A stored licence that no check has confirmed yet.</summary>
         public bool IsUnchecked => this is Pending;
+
+        [Serializable]
+        public sealed class Allowed : Access { Allowed() { } public override int Tag => Tags.Allowed; }
 
         [Serializable]
         public sealed class Unlicensed : Access
@@ -365,6 +369,13 @@ public static class LicenseOnline
     public static async Task<Access> current()
     {
         var stored = read();
+        // With nothing stored the server is asked all the same, so the streamer reads its answer;
+        // a licence itself only comes by activation.
+        if (stored is Access.Unlicensed u && u.item.IsMissing)
+        {
+            var reply = await ask("check", new JsonObject());
+            return reply == null ? stored : Access.NewUnlicensed(License.Problem.NewRefused(text(reply, "reason") ?? "nenhuma licença neste computador"));
+        }
         if (!(stored is Access.Pending pending)) return stored;
         var license = pending.item;
         var answer = await ask("check", new JsonObject { ["user"] = license.user, ["token"] = license.token });
@@ -397,12 +408,13 @@ public static class LicenseOnline
 
     static string day(DateTime d) => d.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
-    public static bool isLicensed(Access access) => access.IsAllowed;
+    public static bool isLicensed(Access access) =>
+        access.IsAllowed || access is Access.Checked c && c.item2 is Status.Allowed;
 
     public static bool isBlocked(Access access) => access is Access.Checked c && c.item2 is Status.Blocked;
 
     /// <summary>Anything but an allowed licence can take an activation code.</summary>
-    public static bool needsCode(Access access) => !access.IsAllowed;
+    public static bool needsCode(Access access) => !isLicensed(access);
 
     /// <summary>No valid licence, or one that ran out or was cancelled: a pass is what helps.</summary>
     public static bool needsPass(Access access) =>

@@ -105,7 +105,9 @@ public static partial class Views
         Prop<T, IBrush>(Avalonia.Controls.Documents.TextElement.ForegroundProperty, new ImmutableSolidColorBrush(Color.Parse(color)));
 
     private static IAttr<T> ColumnDefinitions<T>(string definitions) where T : Grid =>
-        Prop<T, ColumnDefinitions>(Grid.ColumnDefinitionsProperty, Avalonia.Controls.ColumnDefinitions.Parse(definitions));
+        AttrBuilder<T>.CreateProperty<string>("ColumnDefinitions", definitions, FSharpValueOption<FSharpFunc<T, string>>.ValueNone,
+            FSharpValueOption<FSharpFunc<Tuple<T, string>, Unit>>.NewValueSome(FuncConvert.FromAction<Tuple<T, string>>(p => p.Item1.ColumnDefinitions = Avalonia.Controls.ColumnDefinitions.Parse(p.Item2))),
+            FSharpValueOption<FSharpFunc<Tuple<object, object>, bool>>.ValueNone);
 
     private static IAttr<T> Child<T>(IView view) where T : Decorator =>
         AttrBuilder<T>.CreateContentSingle(Decorator.ChildProperty, FSharpOption<IView>.Some(view));

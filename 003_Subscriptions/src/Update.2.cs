@@ -7,23 +7,13 @@ using Step = System.Tuple<Model.AppModel, Microsoft.FSharp.Collections.FSharpLis
 
 public static partial class Update
 {
-    /// <summary>
-    /// The most lines the history keeps; older ones are dropped first, so a long live does not
-    /// make the list (and each append) grow without end.
-    /// </summary>
-    const int logLimit = 1000;
-
-    /// <summary>Appends the lines to the history, in their order, keeping the newest logLimit.</summary>
+    /// <summary>Appends the lines to the history, in their order.</summary>
     internal static Model.AppModel addLines(FSharpList<Engine.Line> lines, Model.AppModel model)
     {
         if (lines.IsEmpty)
             return model;
 
         var log = ListModule.Append(model.Log, lines);
-        int over = log.Length - logLimit;
-
-        if (over > 0)
-            log = ListModule.Skip(over, log);
 
         return new Model.AppModel(
             model.Engine, model.Draft, model.Saved, model.Username,

@@ -41,7 +41,7 @@ public static partial class Views
             var textBox = Avalonia.FuncUI.DSL.ViewBuilder.Create<TextBox>(ListModule.OfSeq(new IAttr<TextBox>[]
             {
                 AttrBuilder<TextBox>.CreateProperty<string>(TextBox.TextProperty, model.ActivationCode, NoComparer),
-                AttrBuilder<TextBox>.CreateProperty<string>(TextBox.PlaceholderTextProperty, "código de ativação: TLG-XXXX-XXXX-XXXX", NoComparer),
+                AttrBuilder<TextBox>.CreateProperty<string>(TextBox.WatermarkProperty, "código de ativação: TLG-XXXX-XXXX-XXXX", NoComparer),
                 AttrBuilder<TextBox>.CreateProperty<double>(Layoutable.WidthProperty, 340.0, NoComparer),
                 AttrBuilder<TextBox>.CreateProperty<bool>(InputElement.IsEnabledProperty, !model.Activating, NoComparer),
                 AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new ActivationCodeHandler(dispatch), null)

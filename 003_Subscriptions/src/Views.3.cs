@@ -45,7 +45,7 @@ public static partial class Views
           rowItems.Add(label("@"));
           rowItems.Add(ViewBuilder.Create<TextBox>(ListModule.OfArray(new IAttr<TextBox>[]{
             propAttr<TextBox, string>(TextBox.TextProperty, model.Username),
-            propAttr<TextBox, string>(TextBox.PlaceholderTextProperty, "usuário do TikTok"),
+            propAttr<TextBox, string>(TextBox.WatermarkProperty, "usuário do TikTok"),
             propAttr<TextBox, double>(Layoutable.WidthProperty, 240),
             propAttr<TextBox, bool>(InputElement.IsEnabledProperty, !conectado),
             AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new SetUsernameHandler(dispatch), null)})));

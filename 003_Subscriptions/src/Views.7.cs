@@ -91,7 +91,7 @@ public static partial class Views
             giftListBar(model, dispatch),
             View(
                 Prop<TextBox, string>(TextBox.TextProperty, model.GiftSearch),
-                Prop<TextBox, string>(TextBox.PlaceholderTextProperty, "buscar presente pelo nome ou id"),
+                Prop<TextBox, string>(TextBox.WatermarkProperty, "buscar presente pelo nome ou id"),
                 Prop<TextBox, double>(Layoutable.WidthProperty, 320.0),
                 Prop<TextBox, HorizontalAlignment>(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left),
                 Prop<TextBox, Thickness>(Layoutable.MarginProperty, new Thickness(0, 12, 0, 8)),
@@ -130,7 +130,8 @@ public static partial class Views
             Prop<ScrollViewer, Thickness>(Layoutable.MarginProperty, new Thickness(0, 12, 0, 0)),
             AttrBuilder<ScrollViewer>.CreateContentSingle(ContentControl.ContentProperty, FSharpOption<IView>.Some(
                 View(
-                    Prop<StackPanel, double>(StackPanel.SpacingProperty, 8.0),
+                    Prop<StackPanel, double>(StackPanel.SpacingProperty, 4.0),
+                    Prop<StackPanel, Thickness>(Layoutable.MarginProperty, new Thickness(0, 0, 16, 0)),
                     Children<StackPanel>(items)))));
 
     static IView button(string text, FSharpFunc<RoutedEventArgs, Unit> onClick, bool accent) =>
@@ -138,6 +139,14 @@ public static partial class Views
             Prop<Button, object>(ContentControl.ContentProperty, text),
             classesAttr<Button>(accent ? ListModule.Singleton("accent") : FSharpList<string>.Empty),
             AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, onClick, null));
+
+    /// Coin values above the tier's own lower bound.
+    internal sealed class AboveTierFilter : FSharpFunc<int, bool>
+    {
+        public TierRow tier;
+        internal AboveTierFilter(TierRow tier) { this.tier = tier; }
+        public override bool Invoke(int coins) => coins > tier.From;
+    }
 
     // ----- the small pieces the screens are made of ------------------------
 
@@ -189,7 +198,7 @@ public static partial class Views
             Avalonia.FuncUI.DSL.Border.background<Border>("#1E2128"),
             Prop<Border, CornerRadius>(Border.CornerRadiusProperty, new CornerRadius(8)),
             Prop<Border, Thickness>(Decorator.PaddingProperty, new Thickness(14)),
-            Prop<Border, Thickness>(Layoutable.MarginProperty, new Thickness(0, 0, 0, 4)),
+            Prop<Border, Thickness>(Layoutable.MarginProperty, new Thickness(0, 0, 0, 8)),
             Child<Border>(View(
                 Prop<StackPanel, double>(StackPanel.SpacingProperty, 8.0),
                 panelChildren<StackPanel>(FSharpList<IView>.Cons(

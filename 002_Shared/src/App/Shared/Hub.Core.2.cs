@@ -33,7 +33,7 @@ namespace App.Shared
             ArenaRules = new Config("!azul", "!vermelho", FSharpOption<LikeRule>.Some(new LikeRule(100, Protocol.Monster.Esqueleto)), defaultTiers, defaultTeams, Protocol.TowerHpModule.standard);
             // Arena files live under the user's roaming application data folder, so they persist
             // between runs and are kept separately for each user.
-            DataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TikTokLiveGames");
+            DataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TikTokLiveGames");
             ArenaFilePath = System.IO.Path.Combine(folder, "arena.json");
             TowersFolder = System.IO.Path.Combine(folder, "torres");
         }
