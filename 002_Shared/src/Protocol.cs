@@ -50,7 +50,6 @@ public static partial class Protocol
         public static Team Red { get; } = new Team(1, "Red", "red");
 
         public bool IsBlue => _tag == Tags.Blue;
-        public bool IsRed => _tag == Tags.Red;
     }
 
     [Serializable]

@@ -38,13 +38,7 @@ public static class Engine
         public static Kind Gifts { get; } = new Kind(Tags.Gifts);
 
         public int Tag => _tag;
-        public bool IsInfo => _tag == Tags.Info;
         public bool IsWarning => _tag == Tags.Warning;
-        public bool IsLive => _tag == Tags.Live;
-        public bool IsArena => _tag == Tags.Arena;
-        public bool IsGame => _tag == Tags.Game;
-        public bool IsCommand => _tag == Tags.Command;
-        public bool IsGifts => _tag == Tags.Gifts;
     }
 
     [Serializable]

@@ -45,7 +45,6 @@ namespace License
 
         public abstract int Tag { get; }
         public bool IsMissing => this is Missing;
-        public bool IsUnreadable => this is Unreadable;
         public bool IsRefused => this is Refused;
 
         [Serializable]
@@ -153,7 +152,6 @@ public static class LicenseOnline
 
         public abstract int Tag { get; }
         public bool IsAllowed => this is Allowed;
-        public bool IsBlocked => this is Blocked;
 
         [Serializable]
         public sealed class Allowed : Status
@@ -187,8 +185,6 @@ public static class LicenseOnline
         public static Access NewChecked(License.License item1, Status item2) => new Checked(item1, item2);
 
         public abstract int Tag { get; }
-        public bool IsUnlicensed => this is Unlicensed;
-        public bool IsPending => this is Pending;
         public bool IsChecked => this is Checked;
         /// <summary>The open access, where the streamer types the @ of any live.</summary>
         public bool IsAllowed => this is Allowed;
@@ -236,7 +232,6 @@ public static class LicenseOnline
         public static Activation NewRefused(string reason) => new Refused(reason);
 
         public abstract int Tag { get; }
-        public bool IsActivated => this is Activated;
         public bool IsRefused => this is Refused;
 
         [Serializable]

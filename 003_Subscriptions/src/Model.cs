@@ -91,8 +91,6 @@ public static class Model
 
         public int Tag => _tag;
         public bool IsClosed => _tag == Tags.Closed;
-        public bool IsOpening => _tag == Tags.Opening;
-        public bool IsRunning => _tag == Tags.Running;
         public bool IsClosing => _tag == Tags.Closing;
 
         [Serializable]

@@ -18,7 +18,6 @@ namespace Relay
         Mode() { }
         public static Mode GiftsOnly { get; } = new Mode();
         public int Tag => 0;
-        public bool IsGiftsOnly => true;
     }
 
     /// <summary>The connection state a status line reports.</summary>
@@ -48,9 +47,6 @@ namespace Relay
         public static Notice NewExited(int code) => new Exited(code);
 
         public abstract int Tag { get; }
-        public bool IsStatus => this is Status;
-        public bool IsMessage => this is Message;
-        public bool IsExited => this is Exited;
 
         [Serializable]
         public sealed class Status : Notice
