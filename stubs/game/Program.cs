@@ -91,10 +91,12 @@ static class Game
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx => { ctx.Cancel = true; stop.Cancel(); });
 
-        using var socket = new ClientWebSocket();
-        // The hub opens its server before launching the game, but a few retries cover a slow start.
+        // The hub opens its server before launching the game, but a few retries cover a slow start;
+        // a ClientWebSocket connects once, so each attempt takes a fresh one.
+        ClientWebSocket socket;
         for (int attempt = 1; ; attempt++)
         {
+            socket = new ClientWebSocket();
             try { await socket.ConnectAsync(new Uri(url), stop.Token); break; }
             catch (Exception ex) when (attempt < 10 && !stop.IsCancellationRequested && ex is WebSocketException)
             { await Task.Delay(1000, stop.Token); }
