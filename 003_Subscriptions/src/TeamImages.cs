@@ -75,6 +75,7 @@ public static class TeamImages
     public static FSharpAsync<FSharpResult<Imported, string>> import(Team team, IStorageFile file) =>
         Defer(async () =>
         {
+            Bitmap resized = null;
             try
             {
                 await using Stream stream = await file.OpenReadAsync();
@@ -89,7 +90,7 @@ public static class TeamImages
 
                 // Each side is truncated and then held at least 1, so a very thin image such as
                 // 4000x3 still yields a valid 512x1 bitmap.
-                Bitmap resized = original.CreateScaledBitmap(
+                resized = original.CreateScaledBitmap(
                     new PixelSize(Math.Max(1, (int)(size.Width * scale)), Math.Max(1, (int)(size.Height * scale))),
                     Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
 
@@ -109,6 +110,7 @@ public static class TeamImages
             }
             catch (Exception e)
             {
+                resized?.Dispose();
                 return FSharpResult<Imported, string>.NewError($"não consegui abrir a foto {file.Name}: {e.Message}");
             }
         });

@@ -103,7 +103,7 @@ public static partial class Views
                       view<TextBox>(
                           prop<TextBox, string>(TextBox.TextProperty, placeholder),
                           prop<TextBox, double>(Layoutable.WidthProperty, 140.0),
-                          AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new DispatchMappedHandler(dispatch, valueCommandChanged), null))
+                          AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new DispatchMappedHandler(dispatch, valueCommandChanged), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team))))
                   })),
                   row(ListModule.OfSeq(photoRow))))));
 
