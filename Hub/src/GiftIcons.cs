@@ -11,9 +11,7 @@ public static partial class GiftIcons{
     internal static readonly string folder;
 
     static GiftIcons(){
-        HttpClient client = new HttpClient();
-        client.Timeout = TimeSpan.FromSeconds(15.0);
-        http = client;
+        http = new HttpClient { Timeout = TimeSpan.FromSeconds(15.0) };
         folder = Path.Combine(ArenaConfig.folder, "cache", "gifts");
     }
 
@@ -27,12 +25,12 @@ public static partial class GiftIcons{
             // Delay keeps loadCached from starting until this async runs, so its exceptions reach
             // the TryWith handler.
             FSharpAsync<FSharpOption<Bitmap>> cached = builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<FSharpOption<Bitmap>>>(__ => FSharpAsync.AwaitTask(loadCached(gift))));
-            return builder.TryWith(cached, FuncConvert.FromFunc<Exception, FSharpAsync<FSharpOption<Bitmap>>>(ex => nm(ex)));
+            return builder.TryWith(cached, FuncConvert.FromFunc<Exception, FSharpAsync<FSharpOption<Bitmap>>>(ex => noIcon(ex)));
         }));
     }
 
     /// The TryWith handler of load: an icon that fails to load is None.
-    internal static FSharpAsync<FSharpOption<Bitmap>> nm(Exception ex) => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(FSharpOption<Bitmap>.None);
+    internal static FSharpAsync<FSharpOption<Bitmap>> noIcon(Exception ex) => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(FSharpOption<Bitmap>.None);
 
     static async Task<FSharpOption<Bitmap>> loadCached(Live.GiftInfo gift){
         string file = Path.Combine(folder, gift.Id + ".img");

@@ -1632,9 +1632,9 @@ public static partial class Update
             next);
     }
 
-    internal static Step SaveConfig(Model.AppModel model, FSharpResult<ArenaConfig.Config, string> matchValue, Unit unitVar)
+    internal static Step SaveConfig(Model.AppModel model, FSharpResult<ArenaConfig.Config, string> validated, Unit unitVar)
     {
-        var config = matchValue.ResultValue;
+        var config = validated.ResultValue;
         // The config is saved before images are cleaned up, so the images still in use are the
         // ones named in the config just saved.
         ArenaConfig.save(config);

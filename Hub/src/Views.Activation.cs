@@ -36,7 +36,7 @@ public static partial class Views
 
         if (LicenseOnline.needsCode(model.License))
         {
-            // The field and the activate button are disabled while LicBusy is set, so the code
+            // The field and the activate button are disabled while Activating is set, so the code
             // cannot be edited or sent again during an activation.
             var textBox = Avalonia.FuncUI.DSL.ViewBuilder.Create<TextBox>(ListModule.OfSeq(new IAttr<TextBox>[]
             {

@@ -57,12 +57,12 @@ public static partial class Views
         bool launchAccent;
         bool launchEnabled;
         // Each game state sets the launch button's label, accent and enabled flag; the
-        // transitional Launching and Stopping states disable it so it cannot be clicked again
+        // transitional Opening and Closing states disable it so it cannot be clicked again
         // while a change is in progress.
         switch (model.Game.Tag)
         {
             case GameState.Tags.Closed:
-            // Any tag not listed falls back to the NotRunning look, so every path assigns all
+            // Any tag not listed falls back to the Closed look, so every path assigns all
             // three launch values.
             default:
                 launchLabel = "Iniciar jogo";
@@ -89,7 +89,7 @@ public static partial class Views
         string statusText;
         switch (model.Game.Tag)
         {
-            // Running splits on gameFollow: a positive value shows the game as connected to the
+            // Running splits on GameClients: a positive value shows the game as connected to the
             // hub, zero or less as still connecting, and both variants show the running path.
             case GameState.Tags.Running when model.GameClients > 0:
                 statusText = "aberto e conectado no hub · " + ((GameState.Running)model.Game).Item.Path;
@@ -99,7 +99,7 @@ public static partial class Views
                 break;
             default:
                 // Once the game has stopped, a successful last result is shown after "fechado";
-                // any other state, including Launching and Stopping, leaves the status text empty.
+                // any other state, including Opening and Closing, leaves the status text empty.
                 if (model.Game.IsClosed && model.Arena.IsOk)
                 {
                     statusText = "fechado · " + model.Arena.ResultValue;

@@ -12,7 +12,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using static Model;
 using ViewBuilder = Avalonia.FuncUI.DSL.ViewBuilder;
-using SubPatchOptions = Avalonia.FuncUI.DSL.SubPatchOptions;
 using NoComparer = Microsoft.FSharp.Core.FSharpValueOption<Microsoft.FSharp.Core.FSharpFunc<System.Tuple<object, object>, bool>>;
 
 public static partial class Views
@@ -21,20 +20,15 @@ public static partial class Views
     internal static IView giftListBar(AppModel model, FSharpFunc<Msg, Unit> dispatch)
     {
         ListCollector<IView> children = new ListCollector<IView>();
-        // A pending fetch is any non-null GiftListFetch; it drives both the button label and its
+        // A pending fetch is any non-null GiftFetch; it drives both the button label and its
         // enabled state.
         bool isLoading = model.GiftFetch != null;
-        IAttr<StackPanel> iAttr = AttrBuilder<StackPanel>.CreateProperty<double>(StackPanel.SpacingProperty, 4.0, NoComparer.ValueNone);
         string text = isLoading ? "Buscando a lista..." : "Atualizar lista de presentes";
-        string text2 = text;
-        FSharpFunc<RoutedEventArgs, Unit> subscribe = new ButtonClickHandler(dispatch);
-
-        FSharpOption<SubPatchOptions> deferSubscriptions = null;
         IView element = ViewBuilder.Create<Button>(ListModule.OfArray(new IAttr<Button>[]
         {
-            AttrBuilder<Button>.CreateProperty<string>(ContentControl.ContentProperty, text2, NoComparer.ValueNone),
+            AttrBuilder<Button>.CreateProperty<string>(ContentControl.ContentProperty, text, NoComparer.ValueNone),
             AttrBuilder<Button>.CreateProperty<bool>(InputElement.IsEnabledProperty, !isLoading && model.Relay == null, NoComparer.ValueNone),
-            AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, subscribe, deferSubscriptions)
+            AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new FetchGiftsClickHandler(dispatch), null)
         }));
         children.Add(row(ListModule.OfArray(new IView[]
         {
@@ -55,15 +49,14 @@ public static partial class Views
         FSharpOption<FSharpResult<string, string>> fetchResult = model.GiftNotice;
         if (fetchResult != null)
         {
-            FSharpResult<string, string> of = fetchResult.Value;
-            // Tag 1 is the Error case of FSharpResult; anything else is Ok and shown in green.
-            if (of.Tag != 1)
+            FSharpResult<string, string> notice = fetchResult.Value;
+            // An Ok result is shown in green.
+            if (notice.IsOk)
             {
-                text2 = of.ResultValue;
                 children.Add(ViewBuilder.Create<TextBlock>(
             ListModule.OfArray(new IAttr<TextBlock>[]
             {
-                    AttrBuilder<TextBlock>.CreateProperty<string>(TextBlock.TextProperty, text2, NoComparer.ValueNone),
+                    AttrBuilder<TextBlock>.CreateProperty<string>(TextBlock.TextProperty, notice.ResultValue, NoComparer.ValueNone),
                     Avalonia.FuncUI.DSL.TextElement.__n1571bc6132b10dfafb4f0dae<TextBlock>("#57D18A"),
                     AttrBuilder<TextBlock>.CreateProperty<double>(Avalonia.Controls.Documents.TextElement.FontSizeProperty, 12.0, NoComparer.ValueNone)
                 })
@@ -72,11 +65,10 @@ public static partial class Views
             else
             {
                 // Errors are shown in orange and wrap, since messages may be long.
-                text2 = of.ErrorValue;
                 children.Add(ViewBuilder.Create<TextBlock>(
             ListModule.OfArray(new IAttr<TextBlock>[]
             {
-                    AttrBuilder<TextBlock>.CreateProperty<string>(TextBlock.TextProperty, text2, NoComparer.ValueNone),
+                    AttrBuilder<TextBlock>.CreateProperty<string>(TextBlock.TextProperty, notice.ErrorValue, NoComparer.ValueNone),
                     Avalonia.FuncUI.DSL.TextElement.__n1571bc6132b10dfafb4f0dae<TextBlock>("#FF8A65"),
                     AttrBuilder<TextBlock>.CreateProperty<double>(Avalonia.Controls.Documents.TextElement.FontSizeProperty, 12.0, NoComparer.ValueNone),
                     AttrBuilder<TextBlock>.CreateProperty<TextWrapping>(TextBlock.TextWrappingProperty, TextWrapping.Wrap, NoComparer.ValueNone)
@@ -87,7 +79,7 @@ public static partial class Views
 
         return ViewBuilder.Create<StackPanel>(ListModule.OfArray(new IAttr<StackPanel>[]
         {
-            iAttr,
+            AttrBuilder<StackPanel>.CreateProperty<double>(StackPanel.SpacingProperty, 4.0, NoComparer.ValueNone),
             Avalonia.FuncUI.DSL.Panel.__ndb056a1b49ae8c7fba061864<StackPanel>(children.Close())
         }));
     }
@@ -98,23 +90,23 @@ public static partial class Views
     {
         // Scales linearly so that the standard tower HP maps to 64 seconds; e.g. double the
         // standard HP gives 128 s. A zero standard value would yield infinity or NaN here.
-        double num = 64.0 * (double)hp / (double)Protocol.TowerHpModule.value(Protocol.TowerHpModule.standard);
+        double seconds = 64.0 * hp / Protocol.TowerHpModule.value(Protocol.TowerHpModule.standard);
         // Below 90 seconds the estimate is shown in whole seconds; from 90 up it switches to
         // minutes.
-        if (num < 90.0)
+        if (seconds < 90.0)
         {
             // Math.Round uses banker's rounding, so 2.5 s shows as ~2 s.
             return PrintfModule.PrintFormatToStringThen<string>(
                 new PrintfFormat<string, Unit, string, string, int>(
-                    "~%P() s", new object[] { (int)Math.Round(num) }, null));
+                    "~%P() s", new object[] { (int)Math.Round(seconds) }, null));
         }
 
-        // Rounds to the nearest half minute: num/30 counts half-minutes, halved gives minutes.
+        // Rounds to the nearest half minute: seconds/30 counts half-minutes, halved gives minutes.
         // Example: 250 s → 8.33 → 8 → 4 min; 105 s → 3.5 → 4 (banker's rounding to even) → 2 min.
-        double num2 = Math.Round(num / 30.0) / 2.0;
+        double minutes = Math.Round(seconds / 30.0) / 2.0;
         return string.Concat(
             "~",
-            num2.ToString("0.#", CultureInfo.GetCultureInfo("pt-BR")),
+            minutes.ToString("0.#", CultureInfo.GetCultureInfo("pt-BR")),
             " min");
     }
 }

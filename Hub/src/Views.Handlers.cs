@@ -57,18 +57,15 @@ public static partial class Views
         }
     }
 
-    internal sealed class ActivateClickHandler2 : FSharpFunc<RoutedEventArgs, Unit>
+    internal sealed class ToggleLiveClickHandler : FSharpFunc<RoutedEventArgs, Unit>
     {
         public FSharpFunc<Model.Msg, Unit> dispatch;
 
-        internal ActivateClickHandler2(FSharpFunc<Model.Msg, Unit> dispatch)
+        internal ToggleLiveClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
         {
             this.dispatch = dispatch;
         }
 
-        /// <summary>
-        /// Despite its name, this handler dispatches ToggleLive, not Activate.
-        /// </summary>
         public override Unit Invoke(RoutedEventArgs args)
         {
             return dispatch.Invoke(Model.Msg.ToggleLive);
@@ -124,8 +121,8 @@ public static partial class Views
         }
 
         /// <summary>
-        /// Half-open range: a gift belongs to this tier when tier.coins &lt;= Diamonds &lt; next.
-        /// With tier.coins = 100 and next = 500, gifts of 100 and 499 match but 500 falls to the
+        /// Half-open range: a gift belongs to this tier when tier.From &lt;= Coins &lt; next.
+        /// With tier.From = 100 and next = 500, gifts of 100 and 499 match but 500 falls to the
         /// next tier. Tiers next to each other therefore never both claim a gift.
         /// </summary>
         public override bool Invoke(Live.GiftInfo gift)
@@ -133,7 +130,7 @@ public static partial class Views
             if (gift.Coins >= tier.From)
             {
                 // F# represents None as null, so a null next marks the highest tier, which has no
-                // upper bound and takes every gift at or above tier.coins.
+                // upper bound and takes every gift at or above tier.From.
                 if (next == null)
                 {
                     return true;
@@ -146,14 +143,14 @@ public static partial class Views
         }
     }
 
-    internal sealed class GiftDiamondsNameSelector : FSharpFunc<Live.GiftInfo, System.Tuple<int, string>>
+    internal sealed class GiftCoinsNameSelector : FSharpFunc<Live.GiftInfo, System.Tuple<int, string>>
     {
-        internal GiftDiamondsNameSelector()
+        internal GiftCoinsNameSelector()
         {
         }
 
         /// <summary>
-        /// When this tuple is used as a key, it compares by Diamonds first and only uses Name to
+        /// When this tuple is used as a key, it compares by Coins first and only uses Name to
         /// break ties.
         /// </summary>
         public override System.Tuple<int, string> Invoke(Live.GiftInfo gift)
@@ -164,7 +161,7 @@ public static partial class Views
         /// <summary>
         /// Shared instance, because the selector holds no state.
         /// </summary>
-        internal static readonly GiftDiamondsNameSelector Instance = new GiftDiamondsNameSelector();
+        internal static readonly GiftCoinsNameSelector Instance = new GiftCoinsNameSelector();
     }
 
     internal sealed class GiftNameSelector : FSharpFunc<Live.GiftInfo, string>
@@ -196,8 +193,8 @@ public static partial class Views
         }
 
         /// <summary>
-        /// The tier is addressed by the min it had when this handler was built. A handler created
-        /// before that min changed still sends the old key.
+        /// The tier is addressed by its Key, which stays the same while its From is edited, so the
+        /// handler keeps reaching the same row.
         /// </summary>
         public override Unit Invoke(int n)
         {
@@ -217,7 +214,7 @@ public static partial class Views
         }
 
         /// <summary>
-        /// Like the other per-row handlers, it sends the captured tier.min as the key, not a row
+        /// Like the other per-row handlers, it sends the captured tier.Key as the key, not a row
         /// index.
         /// </summary>
         public override Unit Invoke(Protocol.Monster m)
@@ -238,7 +235,7 @@ public static partial class Views
         }
 
         /// <summary>
-        /// Removal is keyed by tier.min, so the handler does not depend on the row's position in
+        /// Removal is keyed by tier.Key, so the handler does not depend on the row's position in
         /// the list.
         /// </summary>
         public override Unit Invoke(RoutedEventArgs args)
@@ -366,11 +363,11 @@ public static partial class Views
         }
     }
 
-    internal sealed class ButtonClickHandler : FSharpFunc<RoutedEventArgs, Unit>
+    internal sealed class FetchGiftsClickHandler : FSharpFunc<RoutedEventArgs, Unit>
     {
         public FSharpFunc<Model.Msg, Unit> dispatch;
 
-        internal ButtonClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
+        internal FetchGiftsClickHandler(FSharpFunc<Model.Msg, Unit> dispatch)
         {
             this.dispatch = dispatch;
         }

@@ -47,7 +47,7 @@ public static partial class Views
                 NoComparer.ValueNone),
             AttrBuilder<ComboBox>.CreateSubscription<object>(
                 SelectingItemsControl.SelectedItemProperty,
-                new MonsterPickHandler2(onPick),
+                new MonsterSelectionHandler(onPick),
                 FSharpOption<Avalonia.FuncUI.DSL.SubPatchOptions>.Some(Avalonia.FuncUI.DSL.SubPatchOptions.NewOnChangeOf(key)))
         }));
 

@@ -70,7 +70,7 @@ public static partial class Views
       propAttr<Button, object>(ContentControl.ContentProperty, textoBotao),
       classesAttr<Button>(classesBotao),
       propAttr<Button, bool>(InputElement.IsEnabledProperty, conectado || !model.LicenseChecking),
-      AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new ActivateClickHandler2(dispatch), null)})));
+      AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new ToggleLiveClickHandler(dispatch), null)})));
     stackItems.Add(row(ListModule.OfSeq(rowItems)));
 
     var status = model.License;
@@ -78,13 +78,13 @@ public static partial class Views
     var bloqueado = LicenseOnline.isBlocked(status) && !model.LicenseChecking;
     if (bloqueado)
     {
-      stackItems.Add(iy("#FF8A65", LicenseOnline.describe(status) + ". " + LicenseOnline.advice(status)));
+      stackItems.Add(notice("#FF8A65", LicenseOnline.describe(status) + ". " + LicenseOnline.advice(status)));
     }
     else if (status is LicenseOnline.Access.Checked conferidoStatus
              && conferidoStatus.Item2 is LicenseOnline.Status.Allowed permitido
              && permitido.Item.Source is LicenseOnline.Source.Offline)
     {
-      stackItems.Add(iy("#7C8592", LicenseOnline.describe(status)));
+      stackItems.Add(notice("#7C8592", LicenseOnline.describe(status)));
     }
 
     // Activation input is hidden during a check so a code or pass is not sent while another
@@ -135,8 +135,8 @@ public static partial class Views
 
   internal static string tierEnd(AppModel model, TierRow tier)
   {
-    var _arg1 = nextFrom(model, tier);
-    if (_arg1 == null)
+    var next = nextFrom(model, tier);
+    if (next == null)
     {
       return "moedas ou mais";
     }
@@ -144,20 +144,20 @@ public static partial class Views
     // only the unit word is returned; otherwise the range ends one coin below the next tier's
     // start. Example: tier at 10 with next at 50 gives "a 49 moedas", tier at 1 with next at 2
     // gives "moeda".
-    if (_arg1.Value - 1 != tier.From)
+    if (next.Value - 1 != tier.From)
     {
-      return "a " + (_arg1.Value - 1).ToString(CultureInfo.InvariantCulture) + " moedas";
+      return "a " + (next.Value - 1).ToString(CultureInfo.InvariantCulture) + " moedas";
     }
     return tier.From == 1 ? "moeda" : "moedas";
   }
 
   internal static FSharpList<string> tierExamples(AppModel model, TierRow tier)
   {
-    var _arg1 = nextFrom(model, tier);
+    var next = nextFrom(model, tier);
     ICollection<GiftInfo> gifts = model.Engine.Gifts.Gifts.Values;
     // Gifts are ordered before names are deduplicated, so the up to four examples are the first
     // distinct names in that order, not an arbitrary pick from the dictionary.
-    return SeqModule.ToList(SeqModule.Truncate(4, SeqModule.Distinct(SeqModule.Map(GiftNameSelector.Instance, SeqModule.SortBy(GiftDiamondsNameSelector.Instance, SeqModule.Filter(new GiftInTierPredicate(tier, _arg1), gifts))))));
+    return SeqModule.ToList(SeqModule.Truncate(4, SeqModule.Distinct(SeqModule.Map(GiftNameSelector.Instance, SeqModule.SortBy(GiftCoinsNameSelector.Instance, SeqModule.Filter(new GiftInTierPredicate(tier, next), gifts))))));
   }
 
   private static IAttr<T> propAttr<T, TValue>(AvaloniaProperty<TValue> property, TValue value)

@@ -23,10 +23,10 @@ public static partial class Views
         // instead of keeping one bound to the old tier.
         string key = $"tier-{tier.Key}";
         // An empty example list shows a fixed notice rather than an empty "ex.:" prefix.
-        FSharpList<string> ex = tierExamples(model, tier);
-        string exTxt = ex.IsEmpty
+        FSharpList<string> examples = tierExamples(model, tier);
+        string examplesText = examples.IsEmpty
             ? "nenhum presente da lista nessa faixa"
-            : "ex.: " + string.Join(", ", ex);
+            : "ex.: " + string.Join(", ", examples);
         // Column order is fixed: lower bound, end of band, arrow, monster, power, remove,
         // examples. Power is derived from the lower bound alone, so editing the bound changes the
         // shown power without touching the monster.
@@ -53,7 +53,7 @@ public static partial class Views
                     new RemoveClickHandler(dispatch, tier),
                     FSharpOption<Avalonia.FuncUI.DSL.SubPatchOptions>.Some(Avalonia.FuncUI.DSL.SubPatchOptions.NewOnChangeOf(key)))),
             View(
-                Prop<TextBlock, string>(TextBlock.TextProperty, exTxt),
+                Prop<TextBlock, string>(TextBlock.TextProperty, examplesText),
                 Foreground<TextBlock>("#7C8592"),
                 Prop<TextBlock, double>(Avalonia.Controls.Documents.TextElement.FontSizeProperty, 12.0),
                 Prop<TextBlock, TextTrimming>(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis),

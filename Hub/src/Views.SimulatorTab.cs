@@ -138,14 +138,14 @@ public static partial class Views
   /// Adapts an untyped selection event to a typed Monster callback.
   /// </summary>
   [System.Serializable]
-  internal sealed class MonsterPickHandler2 : FSharpFunc<object, Unit>
+  internal sealed class MonsterSelectionHandler : FSharpFunc<object, Unit>
   {
     /// <summary>
     /// Only called with an actual Monster value.
     /// </summary>
     public FSharpFunc<Protocol.Monster, Unit> onPick;
     [System.Diagnostics.DebuggerNonUserCodeAttribute]
-    internal MonsterPickHandler2(FSharpFunc<Protocol.Monster, Unit> onPick)
+    internal MonsterSelectionHandler(FSharpFunc<Protocol.Monster, Unit> onPick)
     { this.onPick = onPick; }
     /// <summary>
     /// Selections that are not a Monster, including a null cleared selection, are ignored without
@@ -252,7 +252,7 @@ public static partial class Views
     /// The event args are not used. Each click toggles, so the same button both starts and stops
     /// the game.
     /// </summary>
-    public override Unit Invoke(Avalonia.Interactivity.RoutedEventArgs _arg1)
+    public override Unit Invoke(Avalonia.Interactivity.RoutedEventArgs args)
     { return dispatch.Invoke(Model.Msg.ToggleGame); }
   }
 
@@ -267,7 +267,7 @@ public static partial class Views
     /// The event args are not used. The click only sends the Reset command, and any effect comes
     /// from the message handler.
     /// </summary>
-    public override Unit Invoke(Avalonia.Interactivity.RoutedEventArgs _arg2)
+    public override Unit Invoke(Avalonia.Interactivity.RoutedEventArgs args)
     { return dispatch.Invoke(Model.Msg.NewSendCommand(Protocol.Command.Reset)); }
   }
 
@@ -282,7 +282,7 @@ public static partial class Views
     /// The event args are not used. The click asks for status through the same command path as
     /// Reset.
     /// </summary>
-    public override Unit Invoke(Avalonia.Interactivity.RoutedEventArgs _arg3)
+    public override Unit Invoke(Avalonia.Interactivity.RoutedEventArgs args)
     { return dispatch.Invoke(Model.Msg.NewSendCommand(Protocol.Command.Status)); }
   }
 

@@ -24,24 +24,24 @@ public static partial class Views
     /// fields, then the photo buttons with any error.
     /// </summary>
     internal static IView teamEditor(AppModel model, FSharpFunc<Msg, Unit> dispatch, Team team) {
-  var ld = PerTeam.get<LookDraft>(team, model.Draft.Teams);
+  var look = PerTeam.get<LookDraft>(team, model.Draft.Teams);
   // Blue teams get a blue ring and all others a red one; the string is parsed by brush, so it must
   // stay a valid colour literal.
-  var title = team.IsBlue ? "#4F8BFF" : "#FF5A5F";
-  // The command box shows the team's current chat command from model.lp, chosen by team colour
-  // like the title colour above.
-  var placeholder = team.IsBlue ? model.Draft.JoinBlue : model.Draft.JoinRed;
+  var ring = team.IsBlue ? "#4F8BFF" : "#FF5A5F";
+  // The command box shows the team's current chat command from model.Draft, chosen by team colour
+  // like the ring colour above.
+  var command = team.IsBlue ? model.Draft.JoinBlue : model.Draft.JoinRed;
   // Blue and red each have their own join message, so the command box maps its text through the
   // mapper for this team.
   var valueCommandChanged = team.IsBlue ? (FSharpFunc<string, Msg>)JoinBlueMessageMapper.Instance : (FSharpFunc<string, Msg>)JoinRedMessageMapper.Instance;
-  // The photo is looked up by its key in model.mk; a key with no loaded bitmap yields None, so the
-  // preview falls back to the text placeholder instead of failing.
-  FSharpOption<Bitmap> map = ld.Image == null ? null : MapModule.TryFind<string, Bitmap>(ld.Image.Value, model.Previews);
+  // The photo is looked up by its key in model.Previews; a key with no loaded bitmap yields None,
+  // so the preview falls back to the text placeholder instead of failing.
+  FSharpOption<Bitmap> photo = look.Image == null ? null : MapModule.TryFind<string, Bitmap>(look.Image.Value, model.Previews);
   // UniformToFill crops the photo to fill the circular 64 by 64 border, and ClipToBounds on that
   // border trims the corners to the circle.
-  IView preview = map != null
+  IView preview = photo != null
       ? view<Image>(
-          prop<Image, IImage>(Image.SourceProperty, map.Value),
+          prop<Image, IImage>(Image.SourceProperty, photo.Value),
           prop<Image, Stretch>(Image.StretchProperty, Stretch.UniformToFill))
       : view<TextBlock>(
           prop<TextBlock, string>(TextBlock.TextProperty, "sem foto"),
@@ -54,19 +54,19 @@ public static partial class Views
   var photoRow = new List<IView>
   {
       view<Button>(
-          prop<Button, string>(ContentControl.ContentProperty, ld.Image != null ? "Trocar foto..." : "Escolher foto..."),
+          prop<Button, string>(ContentControl.ContentProperty, look.Image != null ? "Trocar foto..." : "Escolher foto..."),
           AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new PickTeamImageHandler(dispatch, team), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team)))),
       view<Button>(
           prop<Button, string>(ContentControl.ContentProperty, "Tirar foto"),
-          prop<Button, bool>(InputElement.IsEnabledProperty, ld.Image != null),
+          prop<Button, bool>(InputElement.IsEnabledProperty, look.Image != null),
           AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new RemoveTeamImageHandler(dispatch, team), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team))))
   };
-  // A team error, when one is recorded in model.ml, joins the photo row so it sits beside the
-  // choose and remove buttons; without one the row holds only the two buttons.
-  if (MapModule.TryFind<Team, string>(team, model.ImageWarnings) is FSharpOption<string> a)
+  // A team error, when one is recorded in model.ImageWarnings, joins the photo row so it sits
+  // beside the choose and remove buttons; without one the row holds only the two buttons.
+  if (MapModule.TryFind<Team, string>(team, model.ImageWarnings) is FSharpOption<string> warning)
   {
       photoRow.Add(view<TextBlock>(
-          prop<TextBlock, string>(TextBlock.TextProperty, a.Value),
+          prop<TextBlock, string>(TextBlock.TextProperty, warning.Value),
           prop<TextBlock, IBrush>(TextBlock.ForegroundProperty, brush("#FF8A65")),
           prop<TextBlock, double>(TextBlock.FontSizeProperty, 12.0),
           prop<TextBlock, TextWrapping>(TextBlock.TextWrappingProperty, TextWrapping.Wrap),
@@ -83,7 +83,7 @@ public static partial class Views
               prop<Border, CornerRadius>(Border.CornerRadiusProperty, new CornerRadius(32.0)),
               prop<Border, bool>(Visual.ClipToBoundsProperty, true),
               prop<Border, Thickness>(Border.BorderThicknessProperty, new Thickness(3.0)),
-              prop<Border, IBrush>(Border.BorderBrushProperty, brush(title)),
+              prop<Border, IBrush>(Border.BorderBrushProperty, brush(ring)),
               prop<Border, IBrush>(Border.BackgroundProperty, brush("#262A33")),
               prop<Border, Thickness>(Layoutable.MarginProperty, new Thickness(0.0, 0.0, 14.0, 0.0)),
               AttrBuilder<Border>.CreateContentSingle(Decorator.ChildProperty, FSharpOption<IView>.Some(preview))),
@@ -95,13 +95,13 @@ public static partial class Views
                   {
                       label("Nome"),
                       view<TextBox>(
-                          prop<TextBox, string>(TextBox.TextProperty, ld.Name),
+                          prop<TextBox, string>(TextBox.TextProperty, look.Name),
                           prop<TextBox, double>(Layoutable.WidthProperty, 200.0),
                           prop<TextBox, int>(TextBox.MaxLengthProperty, 16),
                           AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new TeamNameChangedHandler(dispatch, team), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team)))),
                       label("Comando no chat"),
                       view<TextBox>(
-                          prop<TextBox, string>(TextBox.TextProperty, placeholder),
+                          prop<TextBox, string>(TextBox.TextProperty, command),
                           prop<TextBox, double>(Layoutable.WidthProperty, 140.0),
                           AttrBuilder<TextBox>.CreateSubscription<string>(TextBox.TextProperty, new DispatchMappedHandler(dispatch, valueCommandChanged), FSharpOption<SubPatchOptions>.Some(SubPatchOptions.NewOnChangeOf(team))))
                   })),

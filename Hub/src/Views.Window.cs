@@ -209,7 +209,7 @@ public static partial class Views
                     items)))));
 
     /// A wrapped line of information in a colour, lined up under the row titles.
-    internal static IView iy(string color, string text) =>
+    internal static IView notice(string color, string text) =>
         View(
             Prop<TextBlock, string>(TextBlock.TextProperty, text),
             Foreground<TextBlock>(color),
