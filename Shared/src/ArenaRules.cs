@@ -18,9 +18,9 @@ public static class ArenaRules
     public static int members(Team team, ArenaRules.State state)
     {
         return MapModule.Count(MapModule.Filter(FuncConvert.FromFunc(new Func<string, Team, bool>(TeamFilter)), state.teams));
-        bool TeamFilter(string viewerId, Team x)
+        bool TeamFilter(string viewerId, Team viewerTeam)
         {
-            return team.Equals(x);
+            return team.Equals(viewerTeam);
         }
     }
 
@@ -194,11 +194,11 @@ public static class ArenaRules
     /// Likes pile up per viewer, and only whole batches of rule.Every spawn. The remainder is kept
     /// for next time. Example: Every = 50, 30 stored, 45 arrive: total 75, one batch, 25 stored.
     /// </summary>
-    internal static ArenaRules.Outcome HandleLike(ArenaConfig.Config config, Team tieBreak, ArenaRules.State state, Viewer viewer, int count, FSharpOption<ArenaConfig.LikeRule> matchValue, Unit unitVar)
+    internal static ArenaRules.Outcome HandleLike(ArenaConfig.Config config, Team tieBreak, ArenaRules.State state, Viewer viewer, int count, FSharpOption<ArenaConfig.LikeRule> likes, Unit unitVar)
     {
         // handle routes here only when config.Likes is set, which is what makes reading Value
         // valid.
-        ArenaConfig.LikeRule rule = matchValue.Value;
+        ArenaConfig.LikeRule rule = likes.Value;
         // The viewer joins a team even when no batch completes, so a first like alone fixes the
         // viewer's team.
         Tuple<Team, ArenaRules.State, FSharpList<string>> joined = teamOf(tieBreak, viewer, state);
@@ -280,13 +280,13 @@ public static class ArenaRules
 
         public int CompareTo(object obj, System.Collections.IComparer comp)
         {
-            ArenaRules.State state1o = (ArenaRules.State)obj;
+            ArenaRules.State other = (ArenaRules.State)obj;
             if (this != null)
             {
-                if ((ArenaRules.State)obj != null)
+                if (other != null)
                 {
                     int teamsOrder;
-                    if ((teamsOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, Team>>(comp, teams, (state1o).teams)) < 0)
+                    if ((teamsOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, Team>>(comp, teams, other.teams)) < 0)
                         return teamsOrder;
                     else
                         if (0 < teamsOrder)
@@ -294,20 +294,20 @@ public static class ArenaRules
                     else
                     {
                         int likesOrder;
-                        if ((likesOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, int>>(comp, likes, (state1o).likes)) < 0)
+                        if ((likesOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, int>>(comp, likes, other.likes)) < 0)
                             return likesOrder;
                         else
                             if (0 < likesOrder)
                             return likesOrder;
                         else
-                            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<Tuple<string, string>, int>>(comp, combos, (state1o).combos);
+                            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<Tuple<string, string>, int>>(comp, combos, other.combos);
                     }
                 }
                 else
                     return 1;
             }
             else
-                return (ArenaRules.State)obj == null ? 0 : -1;
+                return other == null ? 0 : -1;
         }
 
         public int GetHashCode(System.Collections.IEqualityComparer comp)
@@ -350,8 +350,8 @@ public static class ArenaRules
 
         public bool Equals(object obj, System.Collections.IEqualityComparer comp)
         {
-            ArenaRules.State state1o = obj as ArenaRules.State;
-            return state1o == null ? false : Equals(state1o, comp);
+            ArenaRules.State other = obj as ArenaRules.State;
+            return other == null ? false : Equals(other, comp);
         }
 
         public bool Equals(ArenaRules.State obj)
@@ -371,8 +371,8 @@ public static class ArenaRules
 
         public sealed override bool Equals(object obj)
         {
-            ArenaRules.State state1o = obj as ArenaRules.State;
-            return state1o == null ? false : Equals(state1o);
+            ArenaRules.State other = obj as ArenaRules.State;
+            return other == null ? false : Equals(other);
         }
     }
 
@@ -442,13 +442,13 @@ public static class ArenaRules
 
         public int CompareTo(object obj, System.Collections.IComparer comp)
         {
-            ArenaRules.Outcome state1o = (ArenaRules.Outcome)obj;
+            ArenaRules.Outcome other = (ArenaRules.Outcome)obj;
             if (this != null)
             {
-                if ((ArenaRules.Outcome)obj != null)
+                if (other != null)
                 {
                     int stateOrder;
-                    if ((stateOrder = state.CompareTo((state1o).state, comp)) < 0)
+                    if ((stateOrder = state.CompareTo(other.state, comp)) < 0)
                         return stateOrder;
                     else
                         if (0 < stateOrder)
@@ -456,20 +456,20 @@ public static class ArenaRules
                     else
                     {
                         int commandsOrder;
-                        if ((commandsOrder = commands.CompareTo((state1o).commands, comp)) < 0)
+                        if ((commandsOrder = commands.CompareTo(other.commands, comp)) < 0)
                             return commandsOrder;
                         else
                             if (0 < commandsOrder)
                             return commandsOrder;
                         else
-                            return notes.CompareTo((state1o).notes, comp);
+                            return notes.CompareTo(other.notes, comp);
                     }
                 }
                 else
                     return 1;
             }
             else
-                return (ArenaRules.Outcome)obj == null ? 0 : -1;
+                return other == null ? 0 : -1;
         }
 
         public int GetHashCode(System.Collections.IEqualityComparer comp)
@@ -506,9 +506,8 @@ public static class ArenaRules
 
         public bool Equals(object obj, System.Collections.IEqualityComparer comp)
         {
-            ArenaRules.Outcome state1o = this;
-            ArenaRules.Outcome state2o = obj as ArenaRules.Outcome;
-            return state2o == null ? false : state1o.Equals(state2o, comp);
+            ArenaRules.Outcome other = obj as ArenaRules.Outcome;
+            return other == null ? false : Equals(other, comp);
         }
 
         public bool Equals(ArenaRules.Outcome obj)
@@ -528,8 +527,8 @@ public static class ArenaRules
 
         public sealed override bool Equals(object obj)
         {
-            ArenaRules.Outcome state1o = obj as ArenaRules.Outcome;
-            return state1o == null ? false : Equals(state1o);
+            ArenaRules.Outcome other = obj as ArenaRules.Outcome;
+            return other == null ? false : Equals(other);
         }
     }
 }

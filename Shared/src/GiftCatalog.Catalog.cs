@@ -173,11 +173,10 @@ public static partial class GiftCatalog
 
         public bool Equals(object obj, global::System.Collections.IEqualityComparer comp)
         {
-            global::GiftCatalog.Catalog catalog = this;
-            global::GiftCatalog.Catalog catalog2 = obj as global::GiftCatalog.Catalog;
-            if (catalog2 != null)
+            global::GiftCatalog.Catalog catalog = obj as global::GiftCatalog.Catalog;
+            if (catalog != null)
             {
-                return catalog.Equals(catalog2, comp);
+                return this.Equals(catalog, comp);
             }
             return false;
         }
@@ -274,39 +273,36 @@ public static partial class GiftCatalog
 
         public override global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string> Invoke(global::Microsoft.FSharp.Collections.FSharpList<global::Live.GiftInfo> gifts)
         {
-            global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset> fSharpOption;
-            global::Microsoft.FSharp.Core.FSharpOption<string> fSharpOption2 = global::Json.tryGet<string>(this.node, "updated");
-            global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset> fSharpOption3;
-            if (fSharpOption2 == null)
+            global::Microsoft.FSharp.Core.FSharpOption<string> stamp = global::Json.tryGet<string>(this.node, "updated");
+            global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset> updated;
+            if (stamp == null)
             {
-                fSharpOption3 = null;
+                updated = null;
             }
             else
             {
-                string value = fSharpOption2.Value;
-                global::System.DateTimeOffset value2;
+                string value = stamp.Value;
+                global::System.DateTimeOffset parsed;
                 // The stamp is parsed with the invariant culture and round-trip kind, so a saved
                 // ISO 8601 value with its offset reads back the same on any machine. An unparsable
                 // stamp becomes None instead of failing the whole decode, which then reads as a
                 // list gathered from lives.
-                if (global::System.DateTimeOffset.TryParse(value, global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.RoundtripKind, out value2))
+                if (global::System.DateTimeOffset.TryParse(value, global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.RoundtripKind, out parsed))
                 {
-                    fSharpOption3 = global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset>.Some(value2);
+                    updated = global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset>.Some(parsed);
                 }
                 else
                 {
-                    fSharpOption3 = null;
+                    updated = null;
                 }
             }
 
-            fSharpOption = fSharpOption3;
             // Map.ofList keeps the last gift for a repeated id, so duplicate ids in the saved file
             // collapse silently to the later entry.
-            global::Microsoft.FSharp.Collections.FSharpMap<string, global::Live.GiftInfo> gifts2 = global::Microsoft.FSharp.Collections.MapModule.OfList<string, global::Live.GiftInfo>(global::Microsoft.FSharp.Collections.ListModule.Map<global::Live.GiftInfo, global::System.Tuple<string, global::Live.GiftInfo>>(global::GiftCatalog.KeyById.Instance, gifts));
-            global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset> updated = fSharpOption;
-            fSharpOption2 = global::Json.tryGet<string>(this.node, "source");
+            global::Microsoft.FSharp.Collections.FSharpMap<string, global::Live.GiftInfo> byId = global::Microsoft.FSharp.Collections.MapModule.OfList<string, global::Live.GiftInfo>(global::Microsoft.FSharp.Collections.ListModule.Map<global::Live.GiftInfo, global::System.Tuple<string, global::Live.GiftInfo>>(global::GiftCatalog.KeyById.Instance, gifts));
+            global::Microsoft.FSharp.Core.FSharpOption<string> sourceField = global::Json.tryGet<string>(this.node, "source");
             string source;
-            if (fSharpOption2 == null)
+            if (sourceField == null)
             {
                 // A missing "source" is read as empty, which summary treats as the list shipped
                 // with the program.
@@ -314,10 +310,10 @@ public static partial class GiftCatalog
             }
             else
             {
-                source = fSharpOption2.Value;
+                source = sourceField.Value;
             }
 
-            return global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string>.NewOk(new global::GiftCatalog.Catalog(gifts2, updated, source));
+            return global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string>.NewOk(new global::GiftCatalog.Catalog(byId, updated, source));
         }
     }
 
@@ -427,14 +423,7 @@ public static partial class GiftCatalog
         }
         catch (global::System.Exception ex)
         {
-            object obj = ex;
-            if (obj is global::System.Runtime.CompilerServices.RuntimeWrappedException)
-            {
-                obj = ((global::System.Runtime.CompilerServices.RuntimeWrappedException)obj).WrappedException;
-            }
-
-            global::System.Exception ex3 = (global::System.Exception)obj;
-            result = global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string>.NewError("JSON inválido: " + ex3.Message);
+            result = global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string>.NewError("JSON inválido: " + ex.Message);
         }
 
         return result;
@@ -448,8 +437,7 @@ public static partial class GiftCatalog
         if (global::System.IO.File.Exists(global::GiftCatalog.path))
         {
             global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string> fSharpResult = global::GiftCatalog.decode(global::System.IO.File.ReadAllText(global::GiftCatalog.path));
-            // Tag 0 is Ok in FSharpResult; any other tag carries an error value.
-            if (fSharpResult.Tag != 0)
+            if (fSharpResult.IsError)
             {
                 string errorValue = fSharpResult.ErrorValue;
                 return global::Microsoft.FSharp.Core.FSharpResult<global::GiftCatalog.Catalog, string>.NewError(global::GiftCatalog.path + ": " + errorValue);
@@ -463,14 +451,11 @@ public static partial class GiftCatalog
     [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[] { 1, 1, 1, 1 })]
     public static global::GiftCatalog.Catalog withRoomList(string source, global::System.DateTimeOffset time, global::Microsoft.FSharp.Collections.FSharpList<global::Live.GiftInfo> gifts, global::GiftCatalog.Catalog catalog)
     {
-        global::GiftCatalog.AddGift updater = global::GiftCatalog.AddGift.Instance;
-        global::Microsoft.FSharp.Collections.FSharpList<global::Live.GiftInfo> list = gifts;
-        global::Microsoft.FSharp.Collections.FSharpMap<string, global::Live.GiftInfo> state = catalog.gifts;
         // Gifts from the room list are folded over the existing map with Map.Add, so an id already
         // present is replaced by the room's entry and ids missing from the room list are kept. The
         // stamp and source are always overwritten with this fetch's values, even when the list is
         // empty.
-        return new global::GiftCatalog.Catalog(global::Microsoft.FSharp.Collections.ListModule.Fold<global::Live.GiftInfo, global::Microsoft.FSharp.Collections.FSharpMap<string, global::Live.GiftInfo>>(updater, state, list), global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset>.Some(time), source);
+        return new global::GiftCatalog.Catalog(global::Microsoft.FSharp.Collections.ListModule.Fold<global::Live.GiftInfo, global::Microsoft.FSharp.Collections.FSharpMap<string, global::Live.GiftInfo>>(global::GiftCatalog.AddGift.Instance, catalog.gifts, gifts), global::Microsoft.FSharp.Core.FSharpOption<global::System.DateTimeOffset>.Some(time), source);
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[] { 1, 1 })]
@@ -479,13 +464,11 @@ public static partial class GiftCatalog
         // The query is trimmed before matching, so surrounding spaces from input do not stop an
         // exact id match. A null query throws here rather than matching nothing.
         string value = query.Trim();
-        global::GiftCatalog.SearchOrder projection = global::GiftCatalog.SearchOrder.Instance;
-        global::System.Collections.Generic.ICollection<global::Live.GiftInfo> values = catalog.gifts.Values;
-        global::System.Collections.Generic.IEnumerable<global::Live.GiftInfo> values2 = global::Microsoft.FSharp.Collections.SeqModule.Filter<global::Live.GiftInfo>(new global::GiftCatalog.MatchesQuery(value), values);
+        global::System.Collections.Generic.IEnumerable<global::Live.GiftInfo> matches = global::Microsoft.FSharp.Collections.SeqModule.Filter<global::Live.GiftInfo>(new global::GiftCatalog.MatchesQuery(value), catalog.gifts.Values);
         // Results are ordered by coin cost first, then by name with the default tuple comparison.
         // For example a 1-coin "Rosa" sorts before a 5-coin "Abraço", and two 1-coin gifts sort by
         // name.
-        return global::Microsoft.FSharp.Collections.SeqModule.ToList<global::Live.GiftInfo>(global::Microsoft.FSharp.Collections.SeqModule.SortBy<global::Live.GiftInfo, global::System.Tuple<int, string>>(projection, values2));
+        return global::Microsoft.FSharp.Collections.SeqModule.ToList<global::Live.GiftInfo>(global::Microsoft.FSharp.Collections.SeqModule.SortBy<global::Live.GiftInfo, global::System.Tuple<int, string>>(global::GiftCatalog.SearchOrder.Instance, matches));
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[] { 1, 1 })]
@@ -493,12 +476,11 @@ public static partial class GiftCatalog
     {
         // Gifts whose coin cost falls in no tier spawn nothing, and the fixed Portuguese text is
         // returned in that case.
-        global::Microsoft.FSharp.Core.FSharpOption<global::ArenaConfig.CoinTier> fSharpOption = global::ArenaConfig.tierFor(gift.Coins, tiers);
+        global::Microsoft.FSharp.Core.FSharpOption<global::ArenaConfig.CoinTier> tier = global::ArenaConfig.tierFor(gift.Coins, tiers);
 
-        if (fSharpOption != null)
+        if (tier != null)
         {
-            global::Microsoft.FSharp.Core.FSharpOption<global::ArenaConfig.CoinTier> fSharpOption2 = fSharpOption;
-            global::ArenaConfig.CoinTier value = fSharpOption2.Value;
+            global::ArenaConfig.CoinTier value = tier.Value;
             // The text is the monster's wire name, a space, then the label of the power derived
             // from the tier level.
             return global::Protocol.Wire.name<global::Protocol.Monster>(value.Monster) + " " + global::Protocol.PowerModule.label(global::ArenaConfig.powerOf(value.From));
@@ -531,11 +513,10 @@ public static partial class GiftCatalog
         }
 
         global::System.DateTimeOffset value = updated.Value;
-        string gs = catalog.source;
         // An empty source together with a stamp marks the list shipped with the program, as
         // opposed to one fetched from a room. A null source does not count as empty here and falls
         // through to the room wording below.
-        if (gs != null && gs.Length == 0)
+        if (catalog.source != null && catalog.source.Length == 0)
         {
             return global::Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<string>(new global::Microsoft.FSharp.Core.PrintfFormat<string, global::Microsoft.FSharp.Core.Unit, string, string, global::System.Tuple<int, string>>("%P() na lista que vem com o programa (de %P()); atualize para usar a da sua sala", new object[]
             {

@@ -21,7 +21,7 @@ public static class LiveLog
         // Methods
         public void Write(string text)
         {
-            ((global::System.IO.TextWriter)this.writer.Value).WriteLine(text);
+            this.writer.Value.WriteLine(text);
         }
 
         void global::System.IDisposable.Dispose()
@@ -30,7 +30,7 @@ public static class LiveLog
             // wrote must not force the file to be created.
             if (this.writer.IsValueCreated)
             {
-                ((global::System.IO.TextWriter)this.writer.Value).Dispose();
+                this.writer.Value.Dispose();
             }
         }
     }
@@ -45,7 +45,7 @@ public static class LiveLog
         {
             // The folder is created before the file is opened, so the first write works on a fresh
             // install. CreateDirectory does nothing when the folder already exists.
-            global::System.IO.DirectoryInfo directoryInfo = global::System.IO.Directory.CreateDirectory(global::System.IO.Path.GetDirectoryName(this.@this.path));
+            global::System.IO.Directory.CreateDirectory(global::System.IO.Path.GetDirectoryName(this.@this.path));
             // This StreamWriter constructor overwrites any existing file, so each writer starts a
             // fresh log.
             global::System.IO.StreamWriter streamWriter = new global::System.IO.StreamWriter(this.@this.path);

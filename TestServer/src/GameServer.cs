@@ -71,7 +71,7 @@ public static partial class GameServer
     /// </summary>
     internal static int CompareNoticesWith(IComparer comp, Notice @this, object obj, Notice objTemp, Unit unitVar)
     {
-        if ((Notice)obj != null)
+        if (obj != null)
         {
             int num = (@this is Notice.Received) ? 2 : ((@this is Notice.Disconnected) ? 1 : 0);
             int num2 = ((objTemp is Notice.Received) ? 2 : ((objTemp is Notice.Disconnected) ? 1 : 0));
@@ -213,7 +213,7 @@ public static partial class GameServer
                 return CompareNoticesWith(comp, this, obj, asObj, null);
             }
 
-            return !((object)(Notice)obj != null) ? 0 : -1;
+            return obj == null ? 0 : -1;
         }
 
         /// <summary>
@@ -231,18 +231,18 @@ public static partial class GameServer
                 {
                     if (this is Disconnected)
                     {
-                        Disconnected x = (Disconnected)this;
+                        Disconnected disconnected = (Disconnected)this;
                         num = 1;
-                        return -1640531527 + (x._clients + ((num << 6) + (num >> 2)));
+                        return -1640531527 + (disconnected._clients + ((num << 6) + (num >> 2)));
                     }
 
                     // Received hashes in two rounds. The parsed result is mixed with tag 2 first,
                     // then the text is mixed with that value. This matches Equals, which checks
                     // both fields.
-                    Received x2 = (Received)this;
+                    Received received = (Received)this;
                     num = 2;
-                    num = -1640531527 + (x2.item2.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-                    string text = x2._text;
+                    num = -1640531527 + (received.item2.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+                    string text = received._text;
                     int num2;
                     // A null text hashes as 0, so a Received with a null text still hashes without
                     // throwing.
@@ -258,9 +258,9 @@ public static partial class GameServer
                     return -1640531527 + (num2 + ((num << 6) + (num >> 2)));
                 }
 
-                Connected x3 = (Connected)this;
+                Connected connected = (Connected)this;
                 num = 0;
-                return -1640531527 + (x3._clients + ((num << 6) + (num >> 2)));
+                return -1640531527 + (connected._clients + ((num << 6) + (num >> 2)));
             }
 
             return 0;
@@ -289,24 +289,24 @@ public static partial class GameServer
                     {
                         if (this is Disconnected)
                         {
-                            Disconnected x = (Disconnected)this;
-                            return x._clients == ((Disconnected)obj)._clients;
+                            Disconnected disconnected = (Disconnected)this;
+                            return disconnected._clients == ((Disconnected)obj)._clients;
                         }
 
-                        Received x2 = (Received)this;
-                        Received received = (Received)obj;
+                        Received received = (Received)this;
+                        Received other = (Received)obj;
                         // Text equality is ordinal. The parsed result is only compared when the
                         // texts match.
-                        if (string.Equals(x2._text, received._text))
+                        if (string.Equals(received._text, other._text))
                         {
-                            return x2.item2.Equals((object)received.item2, comp);
+                            return received.item2.Equals((object)other.item2, comp);
                         }
 
                         return false;
                     }
 
-                    Connected x3 = (Connected)this;
-                    return x3._clients == ((Connected)obj)._clients;
+                    Connected connected = (Connected)this;
+                    return connected._clients == ((Connected)obj)._clients;
                 }
 
                 return false;
@@ -320,8 +320,8 @@ public static partial class GameServer
         /// </summary>
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            Notice _ = obj as Notice;
-            return _ != null && Equals(_, comp);
+            Notice notice = obj as Notice;
+            return notice != null && Equals(notice, comp);
         }
 
         public bool Equals(Notice obj)
@@ -339,22 +339,22 @@ public static partial class GameServer
                     {
                         if (this is Disconnected)
                         {
-                            Disconnected x = (Disconnected)this;
-                            return x._clients == ((Disconnected)obj)._clients;
+                            Disconnected disconnected = (Disconnected)this;
+                            return disconnected._clients == ((Disconnected)obj)._clients;
                         }
 
-                        Received x2 = (Received)this;
-                        Received received = (Received)obj;
-                        if (string.Equals(x2._text, received._text))
+                        Received received = (Received)this;
+                        Received other = (Received)obj;
+                        if (string.Equals(received._text, other._text))
                         {
-                            return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpResult<Protocol.Event, string>>(x2.item2, received.item2);
+                            return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpResult<Protocol.Event, string>>(received.item2, other.item2);
                         }
 
                         return false;
                     }
 
-                    Connected x3 = (Connected)this;
-                    return x3._clients == ((Connected)obj)._clients;
+                    Connected connected = (Connected)this;
+                    return connected._clients == ((Connected)obj)._clients;
                 }
 
                 return false;
@@ -366,8 +366,8 @@ public static partial class GameServer
         [DebuggerNonUserCode]
         public override sealed bool Equals(object obj)
         {
-            Notice _ = obj as Notice;
-            return (object)_ != null && Equals(_);
+            Notice notice = obj as Notice;
+            return notice != null && Equals(notice);
         }
 
         [Serializable]
