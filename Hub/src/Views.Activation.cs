@@ -50,10 +50,10 @@ public static partial class Views
 
             // The button label shows that work is in progress for the same busy period in which
             // the button is disabled.
-            var s = model.Activating ? "Ativando..." : "Ativar";
+            var text = model.Activating ? "Ativando..." : "Ativar";
             var activateButton = Avalonia.FuncUI.DSL.ViewBuilder.Create<Button>(ListModule.OfSeq(new IAttr<Button>[]
             {
-                AttrBuilder<Button>.CreateProperty<object>(ContentControl.ContentProperty, s, NoComparer),
+                AttrBuilder<Button>.CreateProperty<object>(ContentControl.ContentProperty, text, NoComparer),
                 ClassesAttr<Button>(ListModule.OfSeq(new[] { "accent" })),
                 AttrBuilder<Button>.CreateProperty<bool>(InputElement.IsEnabledProperty, !model.Activating, NoComparer),
                 AttrBuilder<Button>.CreateSubscription<RoutedEventArgs>(Button.ClickEvent, new ActivateClickHandler(dispatch), null)

@@ -155,7 +155,7 @@ public static partial class Views
         else
             game = chip("#F5C542", "esperando o jogo conectar");
 
-        var score = model.Engine.Rules;
+        var rules = model.Engine.Rules;
         var teams = model.Engine.Config.Teams;
 
         // The title docks left, so the status chips take the rest of the row and align right
@@ -180,8 +180,8 @@ public static partial class Views
             {
                 live,
                 game,
-                chip("#4F8BFF", $"{TeamNameModule.value(teams.Blue.Name)} {ArenaRules.members(Team.Blue, score)}"),
-                chip("#FF5A5F", $"{TeamNameModule.value(teams.Red.Name)} {ArenaRules.members(Team.Red, score)}")
+                chip("#4F8BFF", $"{TeamNameModule.value(teams.Blue.Name)} {ArenaRules.members(Team.Blue, rules)}"),
+                chip("#FF5A5F", $"{TeamNameModule.value(teams.Red.Name)} {ArenaRules.members(Team.Red, rules)}")
             }))
         }));
 

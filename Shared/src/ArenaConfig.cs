@@ -79,7 +79,7 @@ public static class ArenaConfig
 
     public static PerTeam<TeamLook> defaultTeams => ArenaSettings.TeamLooks;
     public static FSharpList<CoinTier> defaultTiers => ArenaSettings.CoinTiers;
-    public static Config defaults => ArenaSettings.ArenaRules;
+    public static Config defaults => ArenaSettings.Defaults;
     public static string folder => ArenaSettings.DataFolder;
     public static string path => ArenaSettings.ArenaFilePath;
     public static string teamImagesFolder => ArenaSettings.TowersFolder;

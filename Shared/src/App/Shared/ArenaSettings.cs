@@ -11,7 +11,7 @@ namespace App.Shared
 
         internal static readonly FSharpList<CoinTier> CoinTiers;
 
-        internal static readonly Config ArenaRules;
+        internal static readonly Config Defaults;
 
         internal static readonly string DataFolder;
 
@@ -30,7 +30,7 @@ namespace App.Shared
             CoinTiers = ListModule.Map<Tuple<int, Protocol.Monster>, CoinTier>(CoinTierFromPair, FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(1, Protocol.Monster.Orc), FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(5, Protocol.Monster.Coveiro), FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(10, Protocol.Monster.Guerreiro), FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(30, Protocol.Monster.Vampiro), FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(100, Protocol.Monster.Fantasma), FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(300, Protocol.Monster.Ogro), FSharpList<Tuple<int, Protocol.Monster>>.Cons(new Tuple<int, Protocol.Monster>(1000, Protocol.Monster.Zumbi), FSharpList<Tuple<int, Protocol.Monster>>.Empty))))))));
             // Viewers type "!azul" or "!vermelho" in chat to join the blue or red team; every 100
             // likes spawn an Esqueleto.
-            ArenaRules = new Config("!azul", "!vermelho", FSharpOption<LikeRule>.Some(new LikeRule(100, Protocol.Monster.Esqueleto)), defaultTiers, defaultTeams, Protocol.TowerHpModule.standard);
+            Defaults = new Config("!azul", "!vermelho", FSharpOption<LikeRule>.Some(new LikeRule(100, Protocol.Monster.Esqueleto)), defaultTiers, defaultTeams, Protocol.TowerHpModule.standard);
             // Arena files live under the user's roaming application data folder, so they persist
             // between runs and are kept separately for each user.
             DataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TikTokLiveGames");
