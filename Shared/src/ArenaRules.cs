@@ -34,7 +34,7 @@ public static class ArenaRules
         FSharpOption<Team> current = MapModule.TryFind(viewer.Id, state.teams);
         if (current != null)
         {
-            return new Tuple<Team, ArenaRules.State, FSharpList<string>>(current.Value, (state), (FSharpList<string>.Empty));
+            return new Tuple<Team, ArenaRules.State, FSharpList<string>>(current.Value, state, FSharpList<string>.Empty);
         }
         else
         {
@@ -42,8 +42,8 @@ public static class ArenaRules
             int blue = members(Team.Blue, state);
             int red = members(Team.Red, state);
             Team team = blue < red ? Team.Blue : red < blue ? Team.Red : tieBreak;
-            string note = $"{ViewerModule.label((viewer))} entrou no time {(Team.Red.Equals(team) ? "vermelho" : "azul")} (o que tinha menos gente)";
-            return new Tuple<Team, ArenaRules.State, FSharpList<string>>(team, (new ArenaRules.State((state.teams.Add(viewer.Id, team)), (state.likes), (state.combos))), (ListModule.Singleton(note)));
+            string note = $"{ViewerModule.label(viewer)} entrou no time {(Team.Red.Equals(team) ? "vermelho" : "azul")} (o que tinha menos gente)";
+            return new Tuple<Team, ArenaRules.State, FSharpList<string>>(team, new ArenaRules.State(state.teams.Add(viewer.Id, team), state.likes, state.combos), ListModule.Singleton(note));
         }
     }
 
@@ -87,17 +87,17 @@ public static class ArenaRules
             // The key is dropped on RepeatEnd so a later combo that reuses the id starts from zero
             // again. Otherwise only the maximum is stored, so a tick that arrives late with a
             // lower count never lowers it.
-            FSharpMap<Tuple<string, string>, int> combos = gift.RepeatEnd ? (state.combos.Remove(key)) : (state.combos.Add(key, ((seen < gift.RepeatCount) ? gift.RepeatCount : seen)));
+            FSharpMap<Tuple<string, string>, int> combos = gift.RepeatEnd ? state.combos.Remove(key) : state.combos.Add(key, seen < gift.RepeatCount ? gift.RepeatCount : seen);
             int fresh = gift.RepeatCount - seen;
             // Clamped at zero, so a repeated or late tick spawns nothing instead of a negative
             // count.
-            return new Tuple<int, ArenaRules.State>(0 < fresh ? fresh : 0, (new ArenaRules.State((state.teams), (state.likes), (combos))));
+            return new Tuple<int, ArenaRules.State>(0 < fresh ? fresh : 0, new ArenaRules.State(state.teams, state.likes, combos));
         }
         else
         {
             int repeatCount = gift.RepeatCount;
             // Non-streak gifts count at least once, even when RepeatCount is zero or negative.
-            return new Tuple<int, ArenaRules.State>(1 < repeatCount ? repeatCount : 1, (state));
+            return new Tuple<int, ArenaRules.State>(1 < repeatCount ? repeatCount : 1, state);
         }
     }
 
@@ -108,7 +108,7 @@ public static class ArenaRules
     /// </summary>
     public static ArenaRules.Outcome handle(ArenaConfig.Config config, Team tieBreak, ArenaRules.State state, LiveEvent @event)
     {
-        ArenaRules.Outcome nothing = (new ArenaRules.Outcome((state), (FSharpList<Command>.Empty), (FSharpList<string>.Empty)));
+        ArenaRules.Outcome nothing = new ArenaRules.Outcome(state, FSharpList<Command>.Empty, FSharpList<string>.Empty);
         return @event switch
         {
             LiveEvent.Chat _ => HandleChat(config, state, @event, nothing, null),
@@ -127,16 +127,16 @@ public static class ArenaRules
     {
         Viewer viewer = ((LiveEvent.Chat)@event)._viewer;
         string text = ((LiveEvent.Chat)@event)._text;
-        string command = (text.Trim());
+        string command = text.Trim();
         // Blue is checked first, so if both commands are set to the same text, blue wins.
-        FSharpOption<Team> chosen = (command.Equals(config.JoinBlue, StringComparison.OrdinalIgnoreCase)) ? FSharpOption<Team>.Some(Team.Blue) : ((command.Equals(config.JoinRed, StringComparison.OrdinalIgnoreCase)) ? FSharpOption<Team>.Some(Team.Red) : null);
+        FSharpOption<Team> chosen = command.Equals(config.JoinBlue, StringComparison.OrdinalIgnoreCase) ? FSharpOption<Team>.Some(Team.Blue) : command.Equals(config.JoinRed, StringComparison.OrdinalIgnoreCase) ? FSharpOption<Team>.Some(Team.Red) : null;
         if (chosen != null)
         {
             Team team = chosen.Value;
             // Choosing the team the viewer already has changes nothing and adds no note.
-            return Operators.op_Equality((MapModule.TryFind(viewer.Id, state.teams)), FSharpOption<Team>.Some(team))
+            return Operators.op_Equality(MapModule.TryFind(viewer.Id, state.teams), FSharpOption<Team>.Some(team))
                 ? nothing
-                : (new ArenaRules.Outcome((new ArenaRules.State((state.teams.Add(viewer.Id, team)), (state.likes), (state.combos))), (nothing.commands), (ListModule.Singleton($"{ViewerModule.label((viewer))} entrou no time {(Team.Red.Equals(team) ? "vermelho" : "azul")}"))));
+                : new ArenaRules.Outcome(new ArenaRules.State(state.teams.Add(viewer.Id, team), state.likes, state.combos), nothing.commands, ListModule.Singleton($"{ViewerModule.label(viewer)} entrou no time {(Team.Red.Equals(team) ? "vermelho" : "azul")}"));
         }
         else
             return nothing;
@@ -145,7 +145,7 @@ public static class ArenaRules
     internal static ArenaRules.Outcome HandleGift(ArenaConfig.Config config, Team tieBreak, ArenaRules.State state, LiveEvent @event, ArenaRules.Outcome nothing, Unit unitVar)
     {
         Gift gift = ((LiveEvent.Gift)@event).item;
-        string name = (gift.Name != "" ? gift.Name : $"presente {gift.Id}");
+        string name = gift.Name != "" ? gift.Name : $"presente {gift.Id}";
         FSharpOption<ArenaConfig.CoinTier> match = ArenaConfig.tierFor(gift.Coins, config.Tiers);
         if (match == null)
         {
@@ -162,7 +162,7 @@ public static class ArenaRules
                     : gift.Coins > 0
                         ? $"vale {ArenaConfig.coins(gift.Coins)}, menos que a primeira faixa ({ArenaConfig.coins(tiers.Head.From)})"
                         : "o valor dele em moedas não veio";
-                return new ArenaRules.Outcome((state), (nothing.commands), (ListModule.Singleton($"{name} (id {gift.Id}) não cria monstro: {reason}")));
+                return new ArenaRules.Outcome(state, nothing.commands, ListModule.Singleton($"{name} (id {gift.Id}) não cria monstro: {reason}"));
             }
         }
         else
@@ -170,7 +170,7 @@ public static class ArenaRules
             ArenaConfig.CoinTier tier = match.Value;
             // Repeats are counted before the viewer is placed on a team. A tick that adds nothing
             // therefore never assigns a team.
-            Tuple<int, ArenaRules.State> counted = repeats(gift, (state));
+            Tuple<int, ArenaRules.State> counted = repeats(gift, state);
             int count = counted.Item1;
             ArenaRules.State afterRepeats = counted.Item2;
             if (count == 0)
@@ -182,10 +182,10 @@ public static class ArenaRules
                 ArenaRules.State afterJoin = joined.Item2;
                 FSharpList<string> joinNotes = joined.Item3;
                 FSharpList<Command> commands = spawns(config, gift.Viewer, team, tier.Monster, count);
-                return (new ArenaRules.Outcome((afterJoin), (commands), (Operators.op_Append(
-                    (joinNotes),
-                    (ListModule.Singleton
-                        ($"{ViewerModule.label((gift.Viewer))} mandou {name} ({ArenaConfig.coins(gift.Coins)}) ×{count} → {count} × {monsterLabel(config, tier.Monster)} (time {(Team.Red.Equals(team) ? "vermelho" : "azul")})"))))));
+                return new ArenaRules.Outcome(afterJoin, commands, Operators.op_Append(
+                    joinNotes,
+                    ListModule.Singleton(
+                        $"{ViewerModule.label(gift.Viewer)} mandou {name} ({ArenaConfig.coins(gift.Coins)}) ×{count} → {count} × {monsterLabel(config, tier.Monster)} (time {(Team.Red.Equals(team) ? "vermelho" : "azul")})")));
             }
         }
     }
@@ -208,9 +208,9 @@ public static class ArenaRules
         FSharpOption<int> stored = MapModule.TryFind(viewer.Id, afterJoin.likes);
         int total = ((stored != null) ? stored.Value : 0) + count;
         int batches = total / rule.Every;
-        ArenaRules.State next = (new ArenaRules.State((afterJoin.teams), (afterJoin.likes.Add(viewer.Id, total % rule.Every)), (afterJoin.combos)));
+        ArenaRules.State next = new ArenaRules.State(afterJoin.teams, afterJoin.likes.Add(viewer.Id, total % rule.Every), afterJoin.combos);
         // The note reports batches * Every, the likes used up, not the raw count received.
-        return batches == 0 ? new ArenaRules.Outcome(next, FSharpList<Command>.Empty, joinNotes) : (new ArenaRules.Outcome((next), (spawns(config, viewer, team, rule.Monster, batches)), (Operators.op_Append((joinNotes), (ListModule.Singleton($"{ViewerModule.label((viewer))}: {batches * rule.Every} likes → {batches} × {monsterLabel(config, rule.Monster)} (time {(Team.Red.Equals(team) ? "vermelho" : "azul")})"))))));
+        return batches == 0 ? new ArenaRules.Outcome(next, FSharpList<Command>.Empty, joinNotes) : new ArenaRules.Outcome(next, spawns(config, viewer, team, rule.Monster, batches), Operators.op_Append(joinNotes, ListModule.Singleton($"{ViewerModule.label(viewer)}: {batches * rule.Every} likes → {batches} × {monsterLabel(config, rule.Monster)} (time {(Team.Red.Equals(team) ? "vermelho" : "azul")})")));
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public static class ArenaRules
                 if (obj != null)
                 {
                     int teamsOrder;
-                    if ((teamsOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, Team>>(LanguagePrimitives.GenericComparer, teams, (obj).teams)) < 0)
+                    if ((teamsOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, Team>>(LanguagePrimitives.GenericComparer, teams, obj.teams)) < 0)
                         return teamsOrder;
                     else
                         if (0 < teamsOrder)
@@ -260,13 +260,13 @@ public static class ArenaRules
                     else
                     {
                         int likesOrder;
-                        if ((likesOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, int>>(LanguagePrimitives.GenericComparer, likes, (obj).likes)) < 0)
+                        if ((likesOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<string, int>>(LanguagePrimitives.GenericComparer, likes, obj.likes)) < 0)
                             return likesOrder;
                         else
                             if (0 < likesOrder)
                             return likesOrder;
                         else
-                            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<Tuple<string, string>, int>>(LanguagePrimitives.GenericComparer, combos, (obj).combos);
+                            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpMap<Tuple<string, string>, int>>(LanguagePrimitives.GenericComparer, combos, obj.combos);
                     }
                 }
                 else
@@ -338,9 +338,9 @@ public static class ArenaRules
             return
                 this != null ?
                     obj != null ?
-                        LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpMap<string, Team>>(comp, teams, (obj).teams) ?
-                            LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpMap<string, int>>(comp, likes, (obj).likes) ?
-                                LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpMap<Tuple<string, string>, int>>(comp, combos, (obj).combos)
+                        LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpMap<string, Team>>(comp, teams, obj.teams) ?
+                            LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpMap<string, int>>(comp, likes, obj.likes) ?
+                                LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpMap<Tuple<string, string>, int>>(comp, combos, obj.combos)
                             : false
                         : false
                     : false
@@ -359,9 +359,9 @@ public static class ArenaRules
             return
                 this != null ?
                     obj != null ?
-                        LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpMap<string, Team>>(teams, (obj).teams) ?
-                            LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpMap<string, int>>(likes, (obj).likes) ?
-                                LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpMap<Tuple<string, string>, int>>(combos, (obj).combos)
+                        LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpMap<string, Team>>(teams, obj.teams) ?
+                            LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpMap<string, int>>(likes, obj.likes) ?
+                                LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpMap<Tuple<string, string>, int>>(combos, obj.combos)
                             : false
                         : false
                     : false
@@ -414,7 +414,7 @@ public static class ArenaRules
                     int stateOrder;
                     // Compared by state first, then commands, then notes. This is the same field
                     // order used for equality.
-                    if ((stateOrder = state.CompareTo((obj).state, LanguagePrimitives.GenericComparer)) < 0)
+                    if ((stateOrder = state.CompareTo(obj.state, LanguagePrimitives.GenericComparer)) < 0)
                         return stateOrder;
                     else
                         if (0 < stateOrder)
@@ -422,13 +422,13 @@ public static class ArenaRules
                     else
                     {
                         int commandsOrder;
-                        if ((commandsOrder = commands.CompareTo((obj).commands, LanguagePrimitives.GenericComparer)) < 0)
+                        if ((commandsOrder = commands.CompareTo(obj.commands, LanguagePrimitives.GenericComparer)) < 0)
                             return commandsOrder;
                         else
                             if (0 < commandsOrder)
                             return commandsOrder;
                         else
-                            return notes.CompareTo((obj).notes, LanguagePrimitives.GenericComparer);
+                            return notes.CompareTo(obj.notes, LanguagePrimitives.GenericComparer);
                     }
                 }
                 else
@@ -494,9 +494,9 @@ public static class ArenaRules
             return
                 this != null ?
                     obj != null ?
-                        state.Equals((obj).state, comp) ?
-                            commands.Equals((obj).commands, comp) ?
-                                notes.Equals((obj).notes, comp)
+                        state.Equals(obj.state, comp) ?
+                            commands.Equals(obj.commands, comp) ?
+                                notes.Equals(obj.notes, comp)
                             : false
                         : false
                     : false
@@ -515,9 +515,9 @@ public static class ArenaRules
             return
                 this != null ?
                     obj != null ?
-                        state.Equals((obj).state) ?
-                            LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<Command>>((commands), (obj).commands) ?
-                                LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<string>>((notes), (obj).notes)
+                        state.Equals(obj.state) ?
+                            LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<Command>>(commands, obj.commands) ?
+                                LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpList<string>>(notes, obj.notes)
                             : false
                         : false
                     : false
